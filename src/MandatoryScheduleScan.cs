@@ -12,8 +12,6 @@ using System.Runtime.Versioning;
 
 namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
 {
-    using ScheduleScan = Torritix.SupportAssist.Client.DomainModel.ScheduleScan;
-
     [SupportedOSPlatform("windows")]
     internal class MandatoryScheduleScan : RunAllScheduleScanBase, IMandatoryScheduleScan
     {
@@ -61,7 +59,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// than DateTime.MinValue, i.e. it has run at least once. An empty list yields true because
         /// All is vacuous.
         /// </summary>
-        public bool AreAllScanExecutedAtleastOnce(IList<ScheduleScan> enabledScans)
+        public bool AreAllScanExecutedAtleastOnce(IList<DomainModel.ScheduleScan> enabledScans)
         {
             bool status = false;
             foreach (var item in enabledScans)

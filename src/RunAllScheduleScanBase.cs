@@ -13,8 +13,6 @@ using System.Runtime.Versioning;
 
 namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
 {
-    using ScheduleScan = Torritix.SupportAssist.Client.DomainModel.ScheduleScan;
-
     [SupportedOSPlatform("windows")]
     internal abstract class RunAllScheduleScanBase : IScheduleScanBase
     {
@@ -95,7 +93,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     var scheduleScanTimestamp = scheduleScanItem.StartTime.GetTimeStampFromString();
                     var nextdayOccurance = new DateTime(nextDay.Year, nextDay.Month, nextDay.Day, scheduleScanTimestamp.Hours, scheduleScanTimestamp.Minutes, 0);
                     var frequencyTime = Convert.ToInt32(nextdayOccurance.Subtract(DateTime.Now).TotalMinutes);
-                    _scheduleScanPluginHelper.RegisterScheduleScanJob(new ScheduleScan { FrequencyTime = frequencyTime }, GetScheduleScanOneTimeJobName());
+                    _scheduleScanPluginHelper.RegisterScheduleScanJob(new DomainModel.ScheduleScan { FrequencyTime = frequencyTime }, GetScheduleScanOneTimeJobName());
                     return false;
                 }
             }
@@ -126,7 +124,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 else
                 {
                     this.logger.Info($"The SupportAssist is busy with other job. So, re-scheduling the {_operationType} to execute in next 30 mins");
-                    _scheduleScanPluginHelper.RegisterScheduleScanJob(new ScheduleScan { FrequencyTime = 30 }, GetScheduleScanOneTimeJobName());
+                    _scheduleScanPluginHelper.RegisterScheduleScanJob(new DomainModel.ScheduleScan { FrequencyTime = 30 }, GetScheduleScanOneTimeJobName());
                 }
             }
             catch (Exception ex)
@@ -248,7 +246,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         private void RescheduleScheduleScanJob(int minuteValue)
         {
             logger.Info("Rescheduling the schedule scan job");
-            _scheduleScanPluginHelper.RegisterScheduleScanJob(new ScheduleScan { FrequencyTime = minuteValue }, GetScheduleScanOneTimeJobName());
+            _scheduleScanPluginHelper.RegisterScheduleScanJob(new DomainModel.ScheduleScan { FrequencyTime = minuteValue }, GetScheduleScanOneTimeJobName());
         }
         /// <summary>
         /// Returns the object to its idle state: no handlers attached, app state removed, counter

@@ -1,3 +1,5 @@
+using Torritix.SupportAssist.Client.DomainModel;
+
 namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
 {
     /// <summary>
@@ -25,6 +27,8 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         public static bool IsScanAfterInstall { get; set; }
 
         public static bool IsDriverScanOnCatalogChange { get; set; }
+
+        public static EScanSource ScanSource { get; set; } = EScanSource.ScheduleScan;
 
     }
 }

@@ -71,7 +71,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// Saves "Error" results for the scan kinds behind messageId; STP writes both clean-files
         /// and tune-performance results. Other ids save nothing.
         /// </summary>
-        public static void HandleErrorForSoftwareScans(IPluginResolver pluginResolver, IScheduleScanPluginHelper scheduleScanPluginHelper, EApiMessageId messageId)
+        public static void HandleErrorForSoftwareScans(IPluginResolver pluginResolver, IScheduleScanPluginHelper scheduleScanPluginHelper, EApiMessageId messageId = EApiMessageId.UNDEFINED)
         {
             // Unlike the hardware path, there is no null check; a missing data store throws once a
             // matching case runs.

@@ -156,7 +156,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             int driversScanFrequency = random.Next(0, 6);
             int cycleForSoftwareScan = random.Next(1, 27);
             int cycleForHardware = random.Next(6, 23);
-            ScheduleScan driversScanDetails = new ScheduleScan
+            DomainModel.ScheduleScan driversScanDetails = new DomainModel.ScheduleScan
             {
                 FrequencyType = EScanScheduled.WEEKLY.ToString(),
                 ScanName = EScheduleScanName.DriversScan.ToString(),
@@ -164,7 +164,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 FrequencyTime = cycleForHardware,
                 IsAutoScanEnabled = true
             };
-            ScheduleScan softwareScanDetails = new ScheduleScan
+            DomainModel.ScheduleScan softwareScanDetails = new DomainModel.ScheduleScan
             {
                 FrequencyType = EScanScheduled.MONTHLY.ToString(),
                 ScanName = EScheduleScanName.SoftwareScan.ToString(),
@@ -172,14 +172,14 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 FrequencyTime = cycleForHardware,
                 IsAutoScanEnabled = true
             };
-            ScheduleScan hardwareScanDetails;
+            DomainModel.ScheduleScan hardwareScanDetails;
             if (isScheduleUpdateEnabled)
             {
                 // Puts the weekly hardware scan on the day after the drivers scan, so two scans do
                 // not share a day. For example, a drivers scan on day 3 gives a hardware scan on
                 // day 4. Day 6 wraps to 1.
                 int weeklySoftwareScanfrequency = (driversScanFrequency == 6) ? 1 : driversScanFrequency + 1;
-                hardwareScanDetails = new ScheduleScan
+                hardwareScanDetails = new DomainModel.ScheduleScan
                 {
                     FrequencyType = EScanScheduled.WEEKLY.ToString(),
                     ScanName = EScheduleScanName.HardwareShopping.ToString(),
@@ -191,7 +191,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             }
             else
             {
-                hardwareScanDetails = new ScheduleScan
+                hardwareScanDetails = new DomainModel.ScheduleScan
                 {
                     FrequencyType = EScanScheduled.MONTHLY.ToString(),
                     ScanName = EScheduleScanName.HardwareShopping.ToString(),
@@ -200,7 +200,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     IsAutoScanEnabled = true
                 };
             }
-            List<ScheduleScan> scanDetails = new List<ScheduleScan> { driversScanDetails, softwareScanDetails, hardwareScanDetails };
+            List<DomainModel.ScheduleScan> scanDetails = new List<DomainModel.ScheduleScan> { driversScanDetails, softwareScanDetails, hardwareScanDetails };
             // The scan details are saved before the jobs are registered, so a job that fires reads
             // settings that already exist.
             CentralDataStore.SaveScheduleScanDetailsAsync(scanDetails).GetAsyncResult(false);
@@ -214,7 +214,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// </summary>
         /// <param name="hardwareScheduleScan">Hardware schedule scan details</param>
         /// <param name="isSettingsUpdated">True / False whether schedule scan settings updation</param>
-        public void RegisterHardwareScanWithScheduler(ScheduleScan hardwareScheduleScan, bool isSettingsUpdated)
+        public void RegisterHardwareScanWithScheduler(DomainModel.ScheduleScan hardwareScheduleScan, bool isSettingsUpdated)
         {
             logger.Debug("Trying to register hardware schedule scan with scheduler");
             // The scan registers if either auto-scan is enabled for it or the feature allows
@@ -268,7 +268,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// </summary>
         /// <param name="softwareScheduleScan">Software schedule scan details</param>
         /// <param name="isSettingsUpdated">True / False whether schedule scan settings updation</param>
-        public void RegisterSoftwareScanWithScheduler(ScheduleScan softwareScheduleScan, bool isSettingsUpdated)
+        public void RegisterSoftwareScanWithScheduler(DomainModel.ScheduleScan softwareScheduleScan, bool isSettingsUpdated)
         {
             logger.Debug("Trying to register software schedule scan with scheduler");
             if (softwareScheduleScan.IsAutoScanEnabled || this.CanPerformScheduleScan)
@@ -294,7 +294,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// </summary>
         /// <param name="softwareScheduleScan">Drivers schedule scan details</param>
         /// <param name="isSettingsUpdated">True / False whether schedule scan settings updation</param>
-        public void RegisterDriverScanWithScheduler(ScheduleScan softwareScheduleScan, bool isSettingsUpdated)
+        public void RegisterDriverScanWithScheduler(DomainModel.ScheduleScan softwareScheduleScan, bool isSettingsUpdated)
         {
             logger.Debug("Trying to register Drivers scan with scheduler");
             if (softwareScheduleScan.IsAutoScanEnabled || this.CanPerformScheduleScan)
@@ -419,7 +419,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// <summary>
         /// Register the schedule scan job
         /// </summary>
-        public void RegisterScheduleScanJob(ScheduleScan scheduleScan, EScheduleEventName scheduleEventName)
+        public void RegisterScheduleScanJob(DomainModel.ScheduleScan scheduleScan, EScheduleEventName scheduleEventName)
         {
             logger.Info($"Registering {scheduleEventName} with the scheduler...");
             SchedulerConfiguration schedulerConfiguration = null;
@@ -467,7 +467,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// Register the one-time scan job in the time range by determining the random time interval between the current time and start time
         /// </summary>
         /// <param name="scheduleScanInfo">Schedule scan informationl</param>
-        public void RegisterOneTimeScanJobWithTimeRange(ScheduleScan scheduleScanInfo)
+        public void RegisterOneTimeScanJobWithTimeRange(DomainModel.ScheduleScan scheduleScanInfo)
         {
             // A ScanName that does not parse to a known scan name registers nothing and logs
             // nothing.
@@ -599,14 +599,14 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         {
             // Only the first stored record with a matching name is updated. If there is no record,
             // nothing is written.
-            ScheduleScan scheduleScanDetails = CentralDataStore.GetScheduleScanDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult().FirstOrDefault(item => item.ScanName == scheduleScanName.ToString());
+            DomainModel.ScheduleScan scheduleScanDetails = CentralDataStore.GetScheduleScanDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult().FirstOrDefault(item => item.ScanName == scheduleScanName.ToString());
             if (scheduleScanDetails != null)
             {
                 logger.Info($"Updating last trigger time of {scheduleScanName}...");
                 // The last run is stored as a Unix timestamp taken from local time now, which is
                 // the value checked against the current cycle later.
                 scheduleScanDetails.LastScanRunTimeUnixFormat = DateTime.Now.ToUnixTimeStamp();
-                CentralDataStore.SaveScheduleScanDetailsAsync(new List<ScheduleScan> { scheduleScanDetails }).ConfigureAwait(false).GetAwaiter().GetResult();
+                CentralDataStore.SaveScheduleScanDetailsAsync(new List<DomainModel.ScheduleScan> { scheduleScanDetails }).ConfigureAwait(false).GetAwaiter().GetResult();
                 logger.Info($"Updated last trigger time of {scheduleScanName}");
             }
         }
@@ -619,7 +619,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         public bool IsScheduleScanExecutedInCurrentCycle(EScheduleScanName scheduleScanName)
         {
             bool isScheduleScanExecuted = false;
-            ScheduleScan scheduleScan = CentralDataStore.GetScheduleScanDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult().
+            DomainModel.ScheduleScan scheduleScan = CentralDataStore.GetScheduleScanDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult().
                 FirstOrDefault(item => item.ScanName == scheduleScanName.ToString());
             // With no stored record for this scan, the scan is reported as not executed, so
             // callers treat it as due.
@@ -696,7 +696,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// <param name="softwareScheduleScan">Details of schedule scan</param>
         /// <param name="expiryHour">Output param to hold the expiry hour out of start time and end time</param>
         /// <param name="schedulerConfiguration">Output param to hold the scheduler configuration</param>
-        private void GetScheduleScanSettings(ScheduleScan softwareScheduleScan, out int expiryHour, out SchedulerConfiguration schedulerConfiguration)
+        private void GetScheduleScanSettings(DomainModel.ScheduleScan softwareScheduleScan, out int expiryHour, out SchedulerConfiguration schedulerConfiguration)
         {
             logger.Info("Getting the info for the scheduler");
             TimeSpan timeSpan = ScheduleScanHelper.GetTimeOfTheDayValue(softwareScheduleScan);
@@ -759,11 +759,11 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     case ENotificationName.BackgroundScan:
                         // FrequencyTime carries the delay in minutes, which
                         // RegisterScheduleScanJob uses as the retry interval.
-                        RegisterScheduleScanJob(new ScheduleScan { FrequencyTime = delayTimeInMin }, EScheduleEventName.SecureDownloadRetrySoftwareScan);
+                        RegisterScheduleScanJob(new DomainModel.ScheduleScan { FrequencyTime = delayTimeInMin }, EScheduleEventName.SecureDownloadRetrySoftwareScan);
                         break;
 
                     case ENotificationName.DriverScan:
-                        RegisterScheduleScanJob(new ScheduleScan { FrequencyTime = delayTimeInMin }, EScheduleEventName.SecureDownloadRetryDriversScan);
+                        RegisterScheduleScanJob(new DomainModel.ScheduleScan { FrequencyTime = delayTimeInMin }, EScheduleEventName.SecureDownloadRetryDriversScan);
                         break;
 
                     case ENotificationName.HardwareBasedScan:

@@ -64,7 +64,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Processor
         /// </summary>
         /// <param name="scheduleScans">list of schedule scan</param>
         /// <returns>list of enabled schedule scan</returns>
-        public IList<ScheduleScan> GetEnabledScheduleScanList(IList<ScheduleScan> scheduleScans)
+        public IList<DomainModel.ScheduleScan> GetEnabledScheduleScanList(IList<DomainModel.ScheduleScan> scheduleScans)
         {
             var preferenceList = new List<EPreference>()
         {

@@ -82,7 +82,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Processor
             return scheduleScans != null && scheduleScans.Count > 0 && scheduleScans.Any(x => x.ScanName.Equals(scheduleScanName.ToString()) && x.IsAutoScanEnabled);
         }
 
-        public IList<ScheduleScan> GetEnabledScheduleScanList(IList<ScheduleScan> scheduleScans)
+        public IList<DomainModel.ScheduleScan> GetEnabledScheduleScanList(IList<DomainModel.ScheduleScan> scheduleScans)
         {
             Logger.Info("Getting list of schedule scans which are enabled by user settings");
             return scheduleScans.Where(x => x.IsAutoScanEnabled).ToList();

@@ -1,0 +1,250 @@
+// Stand-in for the host's central data store (ICentralDataStore): in-memory tables with the
+// semantics of the calls. The host seeds the public state and reads the tables back.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Torritix.SupportAssist.Client.DomainModel;
+using Torritix.SupportAssist.Client.DomainModel.DriverUpdate;
+
+namespace Torritix.SupportAssist.Client.AgentContracts
+{
+    public class CentralDataStore : ICentralDataStore
+    {
+        private readonly object sync = new();
+        private readonly List<DomainModel.ScheduleScan> scheduleScans = new();
+        private readonly List<StateInfo> appStates = new();
+        private readonly List<HardwareDiagResults> hardwareResults = new();
+        private readonly List<CleanFile> cleanFiles = new();
+        private readonly List<TunePerformance> tunePerformances = new();
+        private readonly List<OptimizeNetwork> optimizeNetworks = new();
+        private readonly List<AntiVirus> antiViruses = new();
+        private readonly List<DriverScan> driverScans = new();
+        private readonly List<DriverScanDetails> driverDetails = new();
+
+        // Host side: seeded state. Seed the dictionaries before the plug-in runs.
+        public EProjectType ProjectType { get; set; }
+        public Dictionary<EPreference, string> Preferences { get; } = new();
+        public Dictionary<EAppSetting, string> AppSettings { get; } = new();
+        public DeviceDetails Device { get; set; }
+        public WarrantyDetails Warranty { get; set; }
+        public InstallDetails Install { get; set; }
+        public EHardwareStatus HardwareStatus { get; set; }
+        public string AlertType { get; set; }
+
+        // Host side: snapshots of the tables.
+        public List<DomainModel.ScheduleScan> ScheduleScans => Locked(() => scheduleScans.Select(Copy).ToList());
+        public List<StateInfo> AppStates => Locked(() => appStates.ToList());
+        public List<HardwareDiagResults> HardwareResults => Locked(() => hardwareResults.ToList());
+        public List<CleanFile> CleanFiles => Locked(() => cleanFiles.ToList());
+        public List<TunePerformance> TunePerformances => Locked(() => tunePerformances.ToList());
+        public List<OptimizeNetwork> OptimizeNetworks => Locked(() => optimizeNetworks.ToList());
+        public List<AntiVirus> AntiViruses => Locked(() => antiViruses.ToList());
+        public List<DriverScan> DriverScans => Locked(() => driverScans.ToList());
+        public List<DriverScanDetails> DriverDetails => Locked(() => driverDetails.ToList());
+
+        public Task<EProjectType> GetSubClientTypeAsync() => Task.FromResult(ProjectType);
+
+        /// <summary>Copies of the records: edits change the store only when saved.</summary>
+        public Task<List<DomainModel.ScheduleScan>> GetScheduleScanDetailsAsync() => Task.FromResult(ScheduleScans);
+
+        /// <summary>Replaces the record of the same ScanName or adds it; null items are skipped.</summary>
+        public Task SaveScheduleScanDetailsAsync(List<DomainModel.ScheduleScan> scans)
+        {
+            lock (sync)
+            {
+                foreach (var scan in scans ?? new List<DomainModel.ScheduleScan>())
+                {
+                    if (scan == null)
+                    {
+                        continue;
+                    }
+                    scheduleScans.RemoveAll(x => x.ScanName == scan.ScanName);
+                    scheduleScans.Add(Copy(scan));
+                }
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task DeleteScheduleScanDetailsAsync()
+        {
+            lock (sync)
+            {
+                scheduleScans.Clear();
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> IsServiceBusyAsync() => Task.FromResult(Locked(() => appStates.Any(x => x.IsServiceBusy)));
+
+        public Task SaveCurrentAppStateAsync(StateInfo stateInfo)
+        {
+            lock (sync)
+            {
+                if (stateInfo != null)
+                {
+                    appStates.Add(stateInfo);
+                }
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task RemoveCurrentAppStateAsync(EOperationType operationType, EScanSource scanSource)
+        {
+            lock (sync)
+            {
+                appStates.RemoveAll(x => x.OperationType == operationType && x.CurrentOwner == scanSource);
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task<string> GetPreferenceValueAsync(EPreference preference) =>
+            Task.FromResult(Locked(() => Preferences.TryGetValue(preference, out var value) ? value : null));
+
+        public Task SavePreferenceValueAsync(EPreference preference, string value)
+        {
+            lock (sync)
+            {
+                Preferences[preference] = value;
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task<string> GetAppSettingsValueAsync(EAppSetting appSetting) =>
+            Task.FromResult(Locked(() => AppSettings.TryGetValue(appSetting, out var value) ? value : null));
+
+        public Task SaveAppSettingValueAsync(EAppSetting appSetting, string value)
+        {
+            lock (sync)
+            {
+                AppSettings[appSetting] = value;
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task<DeviceDetails> GetDeviceDetailsAsync() => Task.FromResult(Device);
+
+        public Task<WarrantyDetails> GetWarrantyAsync() => Task.FromResult(Warranty);
+
+        public Task<InstallDetails> GetInstallDetailsAsync() => Task.FromResult(Install);
+
+        public Task<(EHardwareStatus, string)> GetHardWareStatusAndAlertTypeAsync() => Task.FromResult((HardwareStatus, AlertType));
+
+        public Task SaveHwDiagResultAsync(HardwareDiagResults hardwareDiagResults)
+        {
+            lock (sync)
+            {
+                if (hardwareDiagResults != null)
+                {
+                    hardwareResults.Add(hardwareDiagResults);
+                }
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task SaveCleanFilesScanResultAsync(CleanFile cleanFile, object details) => AddWithId(cleanFiles, cleanFile);
+
+        public Task SaveTunePerformanceScanResultAsync(TunePerformance tunePerformance, object details) => AddWithId(tunePerformances, tunePerformance);
+
+        public Task SaveOptimizeNetworkScanResultAsync(OptimizeNetwork optimizeNetwork, object details) => AddWithId(optimizeNetworks, optimizeNetwork);
+
+        public Task SaveAntiVirusScanResultAsync(AntiVirus antiVirus, object details) => AddWithId(antiViruses, antiVirus);
+
+        public Task<List<CleanFile>> GetCleanFilesAsync() => Task.FromResult(CleanFiles);
+
+        public Task<List<TunePerformance>> GetTunePerformanceAsync() => Task.FromResult(TunePerformances);
+
+        public Task<List<OptimizeNetwork>> GetOptimizeNetworkAsync() => Task.FromResult(OptimizeNetworks);
+
+        public Task<List<AntiVirus>> GetAntiVirusScanDetailsAsync() => Task.FromResult(AntiViruses);
+
+        /// <summary>Gives a scan with ID 0 the next ID; replaces the scan of the same ID or adds it.</summary>
+        public Task SaveDriverScanAsync(DriverScan driverScan)
+        {
+            lock (sync)
+            {
+                if (driverScan != null)
+                {
+                    if (driverScan.ID == 0)
+                    {
+                        driverScan.ID = driverScans.Count == 0 ? 1 : driverScans.Max(x => x.ID) + 1;
+                    }
+                    driverScans.RemoveAll(x => x.ID == driverScan.ID);
+                    driverScans.Add(driverScan);
+                }
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Host side (the driver manager stand-in): stores the details found by a scan.</summary>
+        public void SaveDriverScanDetails(DriverScan scan, IEnumerable<DriverScanDetails> details)
+        {
+            lock (sync)
+            {
+                foreach (var detail in details ?? Enumerable.Empty<DriverScanDetails>())
+                {
+                    if (detail == null)
+                    {
+                        continue;
+                    }
+                    detail.DriverScan = scan;
+                    driverDetails.Add(detail);
+                }
+            }
+        }
+
+        public Task<List<DriverScan>> GetDriverDetailsAsync() => Task.FromResult(DriverScans);
+
+        public Task<List<DriverScanDetails>> GetDriverScanDetailsAsync() => Task.FromResult(DriverDetails);
+
+        public Task<List<DriverScanDetails>> GetLastScanDriverDetailsAsync()
+        {
+            lock (sync)
+            {
+                if (driverScans.Count == 0)
+                {
+                    return Task.FromResult(new List<DriverScanDetails>());
+                }
+                int lastId = driverScans.Max(x => x.ID);
+                return Task.FromResult(driverDetails.Where(x => x.DriverScan?.ID == lastId).ToList());
+            }
+        }
+
+        public Task<List<DriverScanDetails>> GetDriverScanDetailsByScanIdAsync(int scanId) =>
+            Task.FromResult(Locked(() => driverDetails.Where(x => x.DriverScan?.ID == scanId).ToList()));
+
+        private Task AddWithId<T>(List<T> table, T record) where T : CleanFile
+        {
+            lock (sync)
+            {
+                if (record != null)
+                {
+                    record.Id = table.Count == 0 ? 1 : table.Max(x => x.Id) + 1;
+                    table.Add(record);
+                }
+            }
+            return Task.CompletedTask;
+        }
+
+        private T Locked<T>(Func<T> read)
+        {
+            lock (sync)
+            {
+                return read();
+            }
+        }
+
+        private static DomainModel.ScheduleScan Copy(DomainModel.ScheduleScan scan) => new()
+        {
+            ScanName = scan.ScanName,
+            FrequencyType = scan.FrequencyType,
+            FrequencyPeriod = scan.FrequencyPeriod,
+            FrequencyTime = scan.FrequencyTime,
+            IsAutoScanEnabled = scan.IsAutoScanEnabled,
+            StartTime = scan.StartTime,
+            EndTime = scan.EndTime,
+            LastScanRunTimeUnixFormat = scan.LastScanRunTimeUnixFormat,
+            ModifiedTime = scan.ModifiedTime,
+        };
+    }
+}
