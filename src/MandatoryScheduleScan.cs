@@ -43,7 +43,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     logger.Info($"Already all the scans have been executed atleast once. So no need to initiate the {EOperationType.RunMandatoryScheduleScan}");
                     // Unregistering here also lets RunAllScheduleScan proceed, since that class
                     // skips its run while this job still exists.
-                    _scheduleScanPluginHelper.Scheduler.UnRegisterAsync(EScheduleEventName.MandatoryScheduleScanJob.ToString()).GetAsyncResult();
+                    _scheduleScanPluginHelper.Scheduler.UnRegisterAsync(EScheduleEventName.MandatorySchedule.ToString()).GetAsyncResult();
                     status = false;
                 }
             }
@@ -52,7 +52,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         }
         public override EScheduleEventName GetScheduleScanOneTimeJobName()
         {
-            return EScheduleEventName.MandatoryScheduleScanJob;
+            return EScheduleEventName.MandatorySchedule;
         }
         /// <summary>
         /// True only when every enabled scan has a last run time that converts to something other

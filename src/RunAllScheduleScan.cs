@@ -20,13 +20,13 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         }
         public override EScheduleEventName GetScheduleScanOneTimeJobName()
         {
-            return EScheduleEventName.RunAllScheduleScanOneTimeJob;
+            return EScheduleEventName.RunAllRunLaterTimeEvent;
         }
         public override bool CanExecuteScan()
         {
             // The mandatory job takes precedence; while it is still registered this regular run
             // defers to the next cycle.
-            if (_scheduleScanPluginHelper.IsAlreadyExistsScheduleScanJob(EScheduleEventName.MandatoryScheduleScanJob))
+            if (_scheduleScanPluginHelper.IsAlreadyExistsScheduleScanJob(EScheduleEventName.MandatorySchedule))
             {
                 logger.Info($"Skipping the {EScheduleEventName.RunAllScheduleScanJob} to execute in the next cycle as the mandatory schedule scan job has yet to run");
                 return false;

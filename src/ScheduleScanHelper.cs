@@ -68,7 +68,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         }
 
         /// <summary>
-        /// Saves "Error" results for the scan kinds behind messageId; STP writes both clean-files
+        /// Saves "Error" results for the scan kinds behind messageId; the boost item writes both clean-files
         /// and tune-performance results. Other ids save nothing.
         /// </summary>
         public static void HandleErrorForSoftwareScans(IPluginResolver pluginResolver, IScheduleScanPluginHelper scheduleScanPluginHelper, EApiMessageId messageId = EApiMessageId.UNDEFINED)
@@ -78,7 +78,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             ICentralDataStore centralDataStore = pluginResolver.GetInternalPlugin(scheduleScanPluginHelper.PluginAgent, typeof(ICentralDataStore)) as ICentralDataStore;
             switch (messageId)
             {
-                case EApiMessageId.STP:
+                case EApiMessageId.BoostPerformanceRequest:
                     CleanFile cleanFile = new CleanFile()
                     {
                         LaunchContext = ELaunchContext.SCHEDULED_LAUNCH.ToString(),
@@ -96,7 +96,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     };
                     centralDataStore.SaveTunePerformanceScanResultAsync(tunePerformance, null);
                     break;
-                case EApiMessageId.OPTIMIZE_NETWORK:
+                case EApiMessageId.NetworkOptimizationRequest:
                     OptimizeNetwork optimizeNetwork = new OptimizeNetwork()
                     {
                         LaunchContext = ELaunchContext.SCHEDULED_LAUNCH.ToString(),
@@ -106,7 +106,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     };
                     centralDataStore.SaveOptimizeNetworkScanResultAsync(optimizeNetwork, null);
                     break;
-                case EApiMessageId.VIRUS_SCAN:
+                case EApiMessageId.SecurityScanRequest:
                     AntiVirus antiVirus = new AntiVirus()
                     {
                         LaunchContext = ELaunchContext.SCHEDULED_LAUNCH.ToString(),

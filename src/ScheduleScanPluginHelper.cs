@@ -205,8 +205,8 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             // settings that already exist.
             CentralDataStore.SaveScheduleScanDetailsAsync(scanDetails).GetAsyncResult(false);
             RegisterDriverScanWithScheduler(driversScanDetails, false);
-            RegisterSoftwareScanWithScheduler(hardwareScanDetails, false);
-            RegisterHardwareScanWithScheduler(softwareScanDetails, false);
+            RegisterSoftwareScanWithScheduler(softwareScanDetails, false);
+            RegisterHardwareScanWithScheduler(hardwareScanDetails, false);
         }
 
         /// <summary>
@@ -253,12 +253,12 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 };
                 // The returned task is not awaited, so this method can return and log success
                 // before the scheduler has finished registering.
-                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.HardwareScan.ToString(), expiryHour, isSettingsUpdated);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.HardwareSchedule.ToString(), expiryHour, isSettingsUpdated);
                 logger.Info("Registration of Hardware schedule scan is done with scheduler");
             }
             else
             {
-                Scheduler.UnRegisterAsync(EScheduleEventName.HardwareScan.ToString()).GetAsyncResult(false);
+                Scheduler.UnRegisterAsync(EScheduleEventName.HardwareSchedule.ToString()).GetAsyncResult(false);
                 logger.Info("Auto scan not enabled for the software scan. So, unable to register with the scheduler");
             }
         }
@@ -280,7 +280,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     SecondaryTriggerCondition.SIGNED_OUT,
                     SecondaryTriggerCondition.RUN_SCAN_WHILE_USER_IDLE
                 };
-                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.SoftwareScan.ToString(), expiryHour, isSettingsUpdated);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.SoftwareSchedule.ToString(), expiryHour, isSettingsUpdated);
                 logger.Info("Registration of software schedule scan is done with scheduler");
             }
             else
@@ -306,7 +306,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     SecondaryTriggerCondition.SIGNED_OUT,
                     SecondaryTriggerCondition.RUN_SCAN_WHILE_USER_IDLE
                 };
-                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.DriversScan.ToString(), expiryHour, isSettingsUpdated);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.DriverSchedule.ToString(), expiryHour, isSettingsUpdated);
                 logger.Info("Registration of Drivers scan is done with scheduler");
             }
             else
@@ -423,13 +423,15 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         {
             logger.Info($"Registering {scheduleEventName} with the scheduler...");
             SchedulerConfiguration schedulerConfiguration = null;
-            // Retry events keep an expiry of 0. Only the ScheduleScan event takes a weekly or
-            // monthly expiry.
+            // Retry and one-off events keep an expiry of 0. Only the RunAllSchedule event takes a
+            // weekly or monthly expiry.
             int expiryHour = 0;
             switch (scheduleEventName)
             {
                 case EScheduleEventName.SecureDownloadRetrySoftwareScan:
                 case EScheduleEventName.SecureDownloadRetryDriversScan:
+                case EScheduleEventName.MandatorySchedule:
+                case EScheduleEventName.RunAllRunLaterTimeEvent:
                     schedulerConfiguration = new SchedulerConfiguration
                     {
                         PrimaryTriggerCondition = PrimaryTriggerCondition.DESIRED_HOURS_OF_THE_DAY,
@@ -443,7 +445,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     };
                     break;
 
-                case EScheduleEventName.ScheduleScan:
+                case EScheduleEventName.RunAllSchedule:
                     GetScheduleScanSettings(scheduleScan, out expiryHour, out schedulerConfiguration);
                     schedulerConfiguration.SecondaryTriggerConditions = new List<SecondaryTriggerCondition>
                     {
@@ -484,7 +486,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 SchedulerConfiguration schedulerConfiguration = new SchedulerConfiguration { PrimaryTriggerCondition = PrimaryTriggerCondition.ONE_TIME_TRIGGER, TimeIntervalInMinutes = Convert.ToInt32(elapsed.TotalMinutes) };
                 switch (eScheduleEventName)
                 {
-                    case EScheduleScanName.DriversScan:
+                    case EScheduleScanName.DriverScan:
                         schedulerConfiguration.SecondaryTriggerConditions = new List<SecondaryTriggerCondition>
                         {
                             SecondaryTriggerCondition.SIGNED_OUT,
@@ -492,9 +494,9 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                         };
 
                         Scheduler.RegisterOrUpdateAsync(schedulerConfiguration,
-                            EScheduleEventName.SecureDownloadRetryNotSigned.ToString(),
+                            EScheduleEventName.TempDriverScanEvent.ToString(),
                             decimal.Zero,
-                            IsAlreadyExistsScheduleScanJob(EScheduleEventName.SecureDownloadRetryNotSigned));
+                            IsAlreadyExistsScheduleScanJob(EScheduleEventName.TempDriverScanEvent));
                         break;
 
                     case EScheduleScanName.SoftwareScan:
@@ -508,12 +510,12 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                         };
 
                         Scheduler.RegisterOrUpdateAsync(schedulerConfiguration,
-                            EScheduleEventName.SecureDownloadRetryOfSupportedPlatformClients.ToString(),
+                            EScheduleEventName.TempSoftwareScanEvent.ToString(),
                             decimal.Zero,
-                            IsAlreadyExistsScheduleScanJob(EScheduleEventName.SecureDownloadRetryOfSupportedPlatformClients));
+                            IsAlreadyExistsScheduleScanJob(EScheduleEventName.TempSoftwareScanEvent));
                         break;
 
-                    case EScheduleScanName.HardwareShopping:
+                    case EScheduleScanName.HardwareScan:
                         schedulerConfiguration.SecondaryTriggerConditions = new List<SecondaryTriggerCondition>
                         {
                             SecondaryTriggerCondition.SYSTEM_ON_BATTERY,
@@ -522,9 +524,9 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                         };
 
                         Scheduler.RegisterOrUpdateAsync(schedulerConfiguration,
-                            EScheduleEventName.SecureDownloadRetryOfNotPublished.ToString(),
+                            EScheduleEventName.TempHardwareScanEvent.ToString(),
                             decimal.Zero,
-                            IsAlreadyExistsScheduleScanJob(EScheduleEventName.SecureDownloadRetryOfNotPublished));
+                            IsAlreadyExistsScheduleScanJob(EScheduleEventName.TempHardwareScanEvent));
                         break;
                 }
                 logger.Info($"Registered temporary {scheduleScanInfo.ScanName} schedule scan job in the scheduler");
@@ -544,10 +546,10 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         {
             logger.Info($"Un-registering all the schedule scan jobs in the scheduler..");
             Scheduler.UnRegisterAsync(EScheduleEventName.SecureDownloadRetrySoftwareScan.ToString()).GetAsyncResult(false);
-            Scheduler.UnRegisterAsync(EScheduleEventName.ScheduleScan.ToString()).GetAsyncResult(false);
-            Scheduler.UnRegisterAsync(EScheduleEventName.DriversScan.ToString()).GetAsyncResult(false);
-            Scheduler.UnRegisterAsync(EScheduleEventName.HardwareScan.ToString()).GetAsyncResult(false);
-            Scheduler.UnRegisterAsync(EScheduleEventName.SoftwareScan.ToString()).GetAsyncResult(false);
+            Scheduler.UnRegisterAsync(EScheduleEventName.RunAllSchedule.ToString()).GetAsyncResult(false);
+            Scheduler.UnRegisterAsync(EScheduleEventName.DriverSchedule.ToString()).GetAsyncResult(false);
+            Scheduler.UnRegisterAsync(EScheduleEventName.HardwareSchedule.ToString()).GetAsyncResult(false);
+            Scheduler.UnRegisterAsync(EScheduleEventName.SoftwareSchedule.ToString()).GetAsyncResult(false);
             logger.Info($"Successfully un-registered all the schedule scan jobs in the scheduler");
         }
 

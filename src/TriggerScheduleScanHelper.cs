@@ -129,7 +129,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 // Runs without asking when silent runs are allowed, or when the scan has been
                 // skipped too often. For example, once the skip limit is passed, a user who never
                 // answers the notification still gets the scan.
-                if (_scheduleScanPluginHelper.CanExecuteScanSilently || _scheduleScanPluginHelper.IsScheduleScanSkipCountExceeded(EScheduleEventName.HardwareScanEvent))
+                if (_scheduleScanPluginHelper.CanExecuteScanSilently || _scheduleScanPluginHelper.IsScheduleScanSkipCountExceeded(EScheduleEventName.HardwareSchedule))
                 {
                     logger.Info("Initiating hardware schedule scan silently...");
                     RunScheduleScan(EOperationType.AutomaticHardwareScan);
@@ -193,7 +193,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             {
                 // While a mandatory scan job is pending, every time-ranged trigger is dropped for
                 // this cycle rather than queued, so the two never run together.
-                if (_scheduleScanPluginHelper.IsAlreadyExistsScheduleScanJob(EScheduleEventName.MandatoryScheduleScanEvent))
+                if (_scheduleScanPluginHelper.IsAlreadyExistsScheduleScanJob(EScheduleEventName.MandatorySchedule))
                 {
                     logger.Info("The mandatory schedule scan job already exists. So, the " + e.EventName + " will be executed in the next cycle.");
                     return;
@@ -207,17 +207,20 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     DomainModel.ScheduleScan scheduleScan = null;
                     switch (scheduleEventName)
                     {
-                        case EScheduleEventName.DriverScanEvent:
+                        case EScheduleEventName.DriverSchedule:
+                        case EScheduleEventName.ScheduleScanAfterDriverInstall:
                         // The temporary event re-enters this method from a deferred job, so it
                         // resolves to the same stored schedule as the regular event.
                         case EScheduleEventName.TempDriverScanEvent:
                             scheduleScan = scheduleScanDetails.FirstOrDefault(x => x.ScanName.Equals(EScheduleScanName.DriverScan.ToString(), StringComparison.InvariantCultureIgnoreCase));
                             break;
-                        case EScheduleEventName.HardwareScanEvent:
+                        case EScheduleEventName.HardwareSchedule:
+                        case EScheduleEventName.ScheduleScanAfterHardwareInstall:
                         case EScheduleEventName.TempHardwareScanEvent:
                             scheduleScan = scheduleScanDetails.FirstOrDefault(x => x.ScanName.Equals(EScheduleScanName.HardwareScan.ToString(), StringComparison.InvariantCultureIgnoreCase));
                             break;
-                        case EScheduleEventName.SoftwareScanEvent:
+                        case EScheduleEventName.SoftwareSchedule:
+                        case EScheduleEventName.ScheduleScanAfterSoftwareInstall:
                         case EScheduleEventName.TempSoftwareScanEvent:
                             scheduleScan = scheduleScanDetails.FirstOrDefault(x => x.ScanName.Equals(EScheduleScanName.SoftwareScan.ToString(), StringComparison.InvariantCultureIgnoreCase));
                             break;
@@ -260,12 +263,12 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             logger.Info($"Initiating the schedule scan process based on the {notificationName} action..");
             switch (notificationName)
             {
-                case ENotificationName.ScheduleScanRunAllNotification:
+                case ENotificationName.RunAllScheduleScanNotification:
                     // Only these three notification actions start work; any other name is logged
                     // and ignored.
                     _runAllScheduleScan.ExecuteScan();
                     break;
-                case ENotificationName.ScheduleScanForMandatoryScanNotification:
+                case ENotificationName.MandatoryScheduleScanNotification:
                     _mandatoryScheduleScan.ExecuteScan();
                     break;
                 case ENotificationName.ScheduleScanForHardwareIssuesNotification:
@@ -357,7 +360,8 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             Enum.TryParse<EScheduleEventName>(e.EventName, out EScheduleEventName scheduleEventName);
             switch (scheduleEventName)
             {
-                case EScheduleEventName.DriverScanEvent:
+                case EScheduleEventName.DriverSchedule:
+                case EScheduleEventName.ScheduleScanAfterDriverInstall:
                 case EScheduleEventName.TempDriverScanEvent:
                     // Removing before adding keeps exactly one subscription per processor, so a
                     // repeated trigger does not upload twice when the scan completes.
@@ -365,13 +369,15 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     _driverScanInstallProcessor.ScanCompleteEvent += ScheduleScan_ScanCompleteEvent;
                     InitializeDriverScheduleScan(sender, e);
                     break;
-                case EScheduleEventName.HardwareScanEvent:
+                case EScheduleEventName.HardwareSchedule:
+                case EScheduleEventName.ScheduleScanAfterHardwareInstall:
                 case EScheduleEventName.TempHardwareScanEvent:
                     _hardwareScheduleScanProcessor.ScanCompleteEvent -= ScheduleScan_ScanCompleteEvent;
                     _hardwareScheduleScanProcessor.ScanCompleteEvent += ScheduleScan_ScanCompleteEvent;
                     InitializeHardwareScheduleScan(sender, e);
                     break;
-                case EScheduleEventName.SoftwareScanEvent:
+                case EScheduleEventName.SoftwareSchedule:
+                case EScheduleEventName.ScheduleScanAfterSoftwareInstall:
                 case EScheduleEventName.TempSoftwareScanEvent:
                     _softwareScheduleScanProcessor.ScanCompleteEvent -= ScheduleScan_ScanCompleteEvent;
                     _softwareScheduleScanProcessor.ScanCompleteEvent += ScheduleScan_ScanCompleteEvent;

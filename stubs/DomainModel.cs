@@ -7,7 +7,7 @@ namespace Torritix.SupportAssist.Client.DomainModel
 {
     public enum EAgentEvents { ScanAfterInstall }
 
-    public enum EApiMessageId { None, Undefined, UNDEFINED, STP, OPTIMIZE_NETWORK, VIRUS_SCAN, BoostPerformanceRequest, NetworkOptimizationRequest, SecurityScanRequest, HwRunTest, DriverScan, Driver_Scan_Request, DriverDownloadInstallScan, Driver_Install_Event }
+    public enum EApiMessageId { None, Undefined, UNDEFINED, BoostPerformanceRequest, NetworkOptimizationRequest, SecurityScanRequest, HwRunTest, DriverScan, Driver_Scan_Request, DriverDownloadInstallScan, Driver_Install_Event }
 
     public enum EAppSetting { DiagnosticLanguage, DriverAutoInstallDefaultValueInKb, DriverNotificationEnabled, EnableBIOSNotifications, IsDeviceBKCCompliant }
 
@@ -33,7 +33,7 @@ namespace Torritix.SupportAssist.Client.DomainModel
 
     public enum EMessageTrackerkey { DriverDownloadAndInstallProgress, DriverInstall, JobDetails, RunTestProgress, ScheduleScanTimeOutMessageTrackerKey }
 
-    public enum ENotificationName { BackgroundScan, DriverNotification, DriverRestartRequired, DriverScan, DriverUpdates, HardwareBasedScan, HardwareFailureDetected, MandatoryScheduleScanNotification, RunAllScheduleScanNotification, ScheduleScanForHardwareIssuesNotification, ScheduleScanForMandatoryScanNotification, ScheduleScanRunAllNotification, ScheduleScanUpdatesAvailable, SupportAssistService }
+    public enum ENotificationName { BackgroundScan, DriverNotification, DriverRestartRequired, DriverScan, DriverUpdates, HardwareBasedScan, HardwareFailureDetected, MandatoryScheduleScanNotification, RunAllScheduleScanNotification, ScheduleScanForHardwareIssuesNotification, ScheduleScanUpdatesAvailable, SupportAssistService }
 
     public enum EOperationType { ApplyMandatoryUpdates, AutomaticDriverDownload, AutomaticHardwareScan, AutomaticSoftwareScan, ClusterUpgrade, DownloadAndInstall, DriverDownload, DriverInstall, DriverOnly, DriverScan, DriversScanNotPublished, DriversScanNotSigned, HardwareSmartTest, PerformMandatoryScan, RunAllScheduleScan, RunMandatoryScheduleScan, Scan, ScanForUpdates, SoftwareRepair }
 
@@ -41,7 +41,7 @@ namespace Torritix.SupportAssist.Client.DomainModel
 
     public enum EScanSource { SCHEDULE, SCHEDULE_SCAN, ScheduleScan, Scheduler }
 
-    public enum EScheduleEventName { DriverScanEvent, DriverSchedule, DriversScan, HardwareScan, HardwareScanEvent, HardwareSchedule, MandatorySchedule, MandatoryScheduleScanEvent, MandatoryScheduleScanJob, RunAllRunLaterTimeEvent, RunAllSchedule, RunAllScheduleScanJob, RunAllScheduleScanOneTimeJob, ScheduleScan, ScheduleScanAfterClientOrCatalogUpdated, ScheduleScanAfterDriverInstall, ScheduleScanAfterHardwareInstall, ScheduleScanAfterSoftwareInstall, SecureDownloadRetryDriversScan, SecureDownloadRetryNotSigned, SecureDownloadRetryOfNotPublished, SecureDownloadRetryOfSupportedPlatformClients, SecureDownloadRetrySoftwareScan, SoftwareScan, SoftwareScanEvent, SoftwareSchedule, TempDriverScanEvent, TempHardwareScanEvent, TempSoftwareScanEvent }
+    public enum EScheduleEventName { MandatorySchedule, DriverSchedule, HardwareSchedule, RunAllRunLaterTimeEvent, RunAllSchedule, RunAllScheduleScanJob, ScheduleScanAfterClientOrCatalogUpdated, ScheduleScanAfterDriverInstall, ScheduleScanAfterHardwareInstall, ScheduleScanAfterSoftwareInstall, SecureDownloadRetryDriversScan, SecureDownloadRetryNotSigned, SecureDownloadRetryOfNotPublished, SecureDownloadRetryOfSupportedPlatformClients, SecureDownloadRetrySoftwareScan, SoftwareSchedule, TempDriverScanEvent, TempHardwareScanEvent, TempSoftwareScanEvent }
 
     public enum EScheduleScanName { Driver, DriverScan, DriversScan, HardwareDiags, HardwareScan, HardwareScheduleSmartTest, HardwareShopping, SoftwareDiags, SoftwareScan, WarrantyCheck }
 

@@ -12,7 +12,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
             var host = TestHost.Started();
 
             Assert.Equal(new[] { "DriversScan", "HardwareShopping", "SoftwareScan" }, host.Store.ScheduleScans.Select(x => x.ScanName).OrderBy(x => x));
-            TestHost.WaitFor(() => host.Scheduler.Jobs.Count == 3);
+            TestHost.WaitFor(() => host.Scheduler.Jobs.Keys.OrderBy(x => x).SequenceEqual(new[] { "DriverSchedule", "HardwareSchedule", "SoftwareSchedule" }));
         }
     }
 }
