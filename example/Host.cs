@@ -147,7 +147,7 @@ namespace ScheduleScanExample
             lines.AddRange(Agent.Subscriptions().OrderBy(x => x.Key).Select(x => $"handler of {x.Key} x{x.Value}"));
             lines.AddRange(Store.ScheduleScans.Select(x => $"schedule record {x.ScanName}: {x.FrequencyType} period {x.FrequencyPeriod} time {x.FrequencyTime} auto {x.IsAutoScanEnabled} window {x.StartTime}-{x.EndTime} last run {x.LastScanRunTimeUnixFormat}"));
             lines.AddRange(Notifications.Pushed.Select((x, i) => $"notification #{i + 1} {x.Name} {x.Data}".TrimEnd()));
-            lines.AddRange(FileUpload.Uploads.SelectMany((x, i) => x.Records.Select(r => $"    click feed {r.Log.page}/{r.Log.pageSection}/{r.Log.details1}").Prepend($"upload #{i + 1} {x.Kind} {x.Type} with {x.Records.Count} click-feed records")));
+            lines.AddRange(FileUpload.Uploads.SelectMany((x, i) => x.Records.Select((r, j) => $"    upload #{i + 1} click feed #{j + 1} {r.Log.page}/{r.Log.pageSection}/{r.Log.details1}").Prepend($"upload #{i + 1} {x.Kind} {x.Type} with {x.Records.Count} click-feed records")));
             lines.AddRange(Store.DriverScans.Select(x => $"driver scan #{x.ID} {x.Status} {x.AvailableDriversForUpdate} updates ({x.ScanType}, {x.LaunchContext})"));
             lines.AddRange(Drivers.Installs.Select((x, i) => $"driver install #{i + 1}: {string.Join(", ", x.Select(d => d.DriverId))}"));
             lines.AddRange(Store.HardwareResults.Select((x, i) => $"hardware result #{i + 1} {x.ScriptResultKey}: {x.ScriptResult}"));
