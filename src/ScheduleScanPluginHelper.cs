@@ -359,7 +359,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         }
 
         /// <summary>
-        /// Re-register the one-time job with the scheduler for SoftwareRepair, ClusterUpgrade and DriversScanNotSigned operations
+        /// Re-register the one-time job with the scheduler for SoftwareRepair, ClusterUpgrade and DriversScanNotSigned operations and for scheduled scans deferred while busy
         /// </summary>
         /// <param name="eOperationType">Operation type to re-register with the scheduler</param>
         public void ReregisterOnetimeWithScheduler(EOperationType eOperationType)
@@ -412,6 +412,17 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                         EScheduleEventName.SecureDownloadRetryOfNotPublished.ToString(),
                         decimal.Zero,
                         this.IsAlreadyExistsScheduleScanJob(EScheduleEventName.SecureDownloadRetryOfNotPublished));
+                    break;
+
+                // A scheduled scan deferred while the system is busy retries in 30 minutes on the
+                // temporary event its handler waits for.
+                case EOperationType.AutomaticDriverDownload:
+                case EOperationType.AutomaticHardwareScan:
+                case EOperationType.AutomaticSoftwareScan:
+                    schedulerConfiguration.TimeIntervalInMinutes = 30;
+                    EScheduleEventName tempEventName = eOperationType == EOperationType.AutomaticDriverDownload ? EScheduleEventName.TempDriverScanEvent
+                        : eOperationType == EOperationType.AutomaticHardwareScan ? EScheduleEventName.TempHardwareScanEvent : EScheduleEventName.TempSoftwareScanEvent;
+                    Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, tempEventName.ToString(), decimal.Zero, this.IsAlreadyExistsScheduleScanJob(tempEventName));
                     break;
             }
         }
