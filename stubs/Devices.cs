@@ -48,13 +48,16 @@ namespace Torritix.SupportAssist.Client.AgentContracts
             }
         }
 
+        /// <summary>Host side: a device that hangs and answers no request.</summary>
+        public bool Unresponsive { get; set; }
+
         /// <summary>Raises a response that carries the request's details.</summary>
         protected void Respond(RequestDetails request, int progressValue, object responseData, ErrorDetails error = null)
         {
             EventHandler<MessageResponse> handlers;
             lock (sync)
             {
-                handlers = progress;
+                handlers = Unresponsive ? null : progress;
             }
             handlers?.Invoke(this, new MessageResponse
             {
