@@ -29,6 +29,9 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
 
             Assert.Equal(new[] { "DriversScan", "HardwareShopping", "SoftwareScan" }, host.Store.ScheduleScans.Select(x => x.ScanName).OrderBy(x => x));
             Assert.Equal(new[] { "DriverSchedule", "HardwareSchedule", "MandatorySchedule", "SoftwareSchedule" }, host.Scheduler.Jobs.Keys.OrderBy(x => x));
+            Assert.Equal(PrimaryTriggerCondition.MONTHLY_TRIGGER, host.Scheduler.Jobs["SoftwareSchedule"].PrimaryTriggerCondition);
+            Assert.Equal(PrimaryTriggerCondition.WEEKLY_TRIGGER, host.Scheduler.Jobs["HardwareSchedule"].PrimaryTriggerCondition);
+            Assert.Equal(60, host.Scheduler.Jobs["MandatorySchedule"].TimeIntervalInMinutes);
             Assert.Equal("false", host.Store.Preferences[EPreference.IsMandatoryScanJobNotFound]);
             Assert.Equal(1, host.Agent.Subscriptions()["DriverSchedule"]);
             Assert.Equal(1, host.Agent.Subscriptions()["SaveSiteConfigurationEvent"]);
@@ -148,13 +151,15 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
         }
 
         [Fact]
-        public void NotificationActionForHardwareIssuesScansNow()
+        public void NotificationActionForRunAllScansNow()
         {
-            var host = TestHost.Started();
+            var host = TestHost.Started(TestHost.BoostOnly);
 
-            host.Run("trigger:ScheduleScanForHardwareIssuesNotification");
+            host.Run("trigger:RunAllScheduleScanNotification");
 
-            TestHost.WaitFor(() => host.Store.HardwareResults.Count == 3);
+            TestHost.WaitFor(() => host.FileUpload.Uploads.Any(x => x.Type == EUploadType.SupportAssistClickFeed));
+            Assert.Equal(3, host.Store.HardwareResults.Count);
+            Assert.Single(host.Store.CleanFiles);
         }
 
         [Fact]
