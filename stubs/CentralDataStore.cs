@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Torritix.SupportAssist.Client.DomainModel;
 using Torritix.SupportAssist.Client.DomainModel.DriverUpdate;
@@ -234,17 +235,7 @@ namespace Torritix.SupportAssist.Client.AgentContracts
             }
         }
 
-        private static DomainModel.ScheduleScan Copy(DomainModel.ScheduleScan scan) => new()
-        {
-            ScanName = scan.ScanName,
-            FrequencyType = scan.FrequencyType,
-            FrequencyPeriod = scan.FrequencyPeriod,
-            FrequencyTime = scan.FrequencyTime,
-            IsAutoScanEnabled = scan.IsAutoScanEnabled,
-            StartTime = scan.StartTime,
-            EndTime = scan.EndTime,
-            LastScanRunTimeUnixFormat = scan.LastScanRunTimeUnixFormat,
-            ModifiedTime = scan.ModifiedTime,
-        };
+        /// <summary>A copy of a record, as a database read would return it.</summary>
+        internal static T Copy<T>(T record) => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(record));
     }
 }

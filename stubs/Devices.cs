@@ -116,7 +116,7 @@ namespace Torritix.SupportAssist.Client.AgentContracts
             List<DriverScanDetails> found;
             lock (sync)
             {
-                found = AvailableDrivers.Where(x => x != null).Select(Copy).ToList();
+                found = AvailableDrivers.Where(x => x != null).Select(CentralDataStore.Copy).ToList();
             }
             var scan = new DriverScan
             {
@@ -172,17 +172,6 @@ namespace Torritix.SupportAssist.Client.AgentContracts
             PercentageCompleted = percentage,
             OperationCategory = "Install",
             DriverInstallInfo = new DriverInstallInfo { CurrentStage = stage, AllDriversProgress = new List<FileProgress>() },
-        };
-
-        private static DriverScanDetails Copy(DriverScanDetails driver) => new()
-        {
-            DriverId = driver.DriverId,
-            DriverTorritixVersion = driver.DriverTorritixVersion,
-            DriverTypeName = driver.DriverTypeName,
-            DriverImportanceLevel = driver.DriverImportanceLevel,
-            BiosCodeStatus = driver.BiosCodeStatus,
-            IsBSodCausing = driver.IsBSodCausing,
-            IsPowerAdapterRequired = driver.IsPowerAdapterRequired,
         };
     }
 
