@@ -50,78 +50,42 @@ namespace Torritix.SupportAssist.Client.AgentContracts
         public Task<List<DomainModel.ScheduleScan>> GetScheduleScanDetailsAsync() => Task.FromResult(ScheduleScans);
 
         /// <summary>Replaces the record of the same ScanName or adds it; null items are skipped.</summary>
-        public Task SaveScheduleScanDetailsAsync(List<DomainModel.ScheduleScan> scans)
+        public Task SaveScheduleScanDetailsAsync(List<DomainModel.ScheduleScan> scans) => Locked(() =>
         {
-            lock (sync)
+            foreach (var scan in scans ?? new List<DomainModel.ScheduleScan>())
             {
-                foreach (var scan in scans ?? new List<DomainModel.ScheduleScan>())
+                if (scan == null)
                 {
-                    if (scan == null)
-                    {
-                        continue;
-                    }
-                    scheduleScans.RemoveAll(x => x.ScanName == scan.ScanName);
-                    scheduleScans.Add(Copy(scan));
+                    continue;
                 }
+                scheduleScans.RemoveAll(x => x.ScanName == scan.ScanName);
+                scheduleScans.Add(Copy(scan));
             }
-            return Task.CompletedTask;
-        }
+        });
 
-        public Task DeleteScheduleScanDetailsAsync()
-        {
-            lock (sync)
-            {
-                scheduleScans.Clear();
-            }
-            return Task.CompletedTask;
-        }
+        public Task DeleteScheduleScanDetailsAsync() => Locked(() => { scheduleScans.Clear(); });
 
         public Task<bool> IsServiceBusyAsync() => Task.FromResult(Locked(() => appStates.Any(x => x.IsServiceBusy)));
 
-        public Task SaveCurrentAppStateAsync(StateInfo stateInfo)
+        public Task SaveCurrentAppStateAsync(StateInfo stateInfo) => Locked(() =>
         {
-            lock (sync)
+            if (stateInfo != null)
             {
-                if (stateInfo != null)
-                {
-                    appStates.Add(stateInfo);
-                }
+                appStates.Add(stateInfo);
             }
-            return Task.CompletedTask;
-        }
+        });
 
-        public Task RemoveCurrentAppStateAsync(EOperationType operationType, EScanSource scanSource)
-        {
-            lock (sync)
-            {
-                appStates.RemoveAll(x => x.OperationType == operationType && x.CurrentOwner == scanSource);
-            }
-            return Task.CompletedTask;
-        }
+        public Task RemoveCurrentAppStateAsync(EOperationType operationType, EScanSource scanSource) => Locked(() => { appStates.RemoveAll(x => x.OperationType == operationType && x.CurrentOwner == scanSource); });
 
         public Task<string> GetPreferenceValueAsync(EPreference preference) =>
             Task.FromResult(Locked(() => Preferences.TryGetValue(preference, out var value) ? value : null));
 
-        public Task SavePreferenceValueAsync(EPreference preference, string value)
-        {
-            lock (sync)
-            {
-                Preferences[preference] = value;
-            }
-            return Task.CompletedTask;
-        }
+        public Task SavePreferenceValueAsync(EPreference preference, string value) => Locked(() => { Preferences[preference] = value; });
 
         public Task<string> GetAppSettingsValueAsync(EAppSetting appSetting) =>
             Task.FromResult(Locked(() => AppSettings.TryGetValue(appSetting, out var value) ? value : null));
 
-        public Task SaveAppSettingValueAsync(EAppSetting appSetting, string value)
-        {
-            lock (sync)
-            {
-                AppSettings[appSetting] = value;
-            }
-            return Task.CompletedTask;
-        }
+        public Task SaveAppSettingValueAsync(EAppSetting appSetting, string value) => Locked(() => { AppSettings[appSetting] = value; });
 
         public Task<DeviceDetails> GetDeviceDetailsAsync() => Task.FromResult(Device);
 
@@ -131,17 +95,13 @@ namespace Torritix.SupportAssist.Client.AgentContracts
 
         public Task<(EHardwareStatus, string)> GetHardWareStatusAndAlertTypeAsync() => Task.FromResult((HardwareStatus, AlertType));
 
-        public Task SaveHwDiagResultAsync(HardwareDiagResults hardwareDiagResults)
+        public Task SaveHwDiagResultAsync(HardwareDiagResults hardwareDiagResults) => Locked(() =>
         {
-            lock (sync)
+            if (hardwareDiagResults != null)
             {
-                if (hardwareDiagResults != null)
-                {
-                    hardwareResults.Add(hardwareDiagResults);
-                }
+                hardwareResults.Add(hardwareDiagResults);
             }
-            return Task.CompletedTask;
-        }
+        });
 
         public Task SaveCleanFilesScanResultAsync(CleanFile cleanFile, object details) => AddWithId(cleanFiles, cleanFile);
 
@@ -160,22 +120,18 @@ namespace Torritix.SupportAssist.Client.AgentContracts
         public Task<List<AntiVirus>> GetAntiVirusScanDetailsAsync() => Task.FromResult(AntiViruses);
 
         /// <summary>Gives a scan with ID 0 the next ID; replaces the scan of the same ID or adds it.</summary>
-        public Task SaveDriverScanAsync(DriverScan driverScan)
+        public Task SaveDriverScanAsync(DriverScan driverScan) => Locked(() =>
         {
-            lock (sync)
+            if (driverScan != null)
             {
-                if (driverScan != null)
+                if (driverScan.ID == 0)
                 {
-                    if (driverScan.ID == 0)
-                    {
-                        driverScan.ID = driverScans.Count == 0 ? 1 : driverScans.Max(x => x.ID) + 1;
-                    }
-                    driverScans.RemoveAll(x => x.ID == driverScan.ID);
-                    driverScans.Add(driverScan);
+                    driverScan.ID = driverScans.Count == 0 ? 1 : driverScans.Max(x => x.ID) + 1;
                 }
+                driverScans.RemoveAll(x => x.ID == driverScan.ID);
+                driverScans.Add(driverScan);
             }
-            return Task.CompletedTask;
-        }
+        });
 
         /// <summary>Host side (the driver manager stand-in): stores the details found by a scan.</summary>
         public void SaveDriverScanDetails(DriverScan scan, IEnumerable<DriverScanDetails> details)
@@ -214,18 +170,14 @@ namespace Torritix.SupportAssist.Client.AgentContracts
         public Task<List<DriverScanDetails>> GetDriverScanDetailsByScanIdAsync(int scanId) =>
             Task.FromResult(Locked(() => driverDetails.Where(x => x.DriverScan?.ID == scanId).ToList()));
 
-        private Task AddWithId<T>(List<T> table, T record) where T : CleanFile
+        private Task AddWithId<T>(List<T> table, T record) where T : CleanFile => Locked(() =>
         {
-            lock (sync)
+            if (record != null)
             {
-                if (record != null)
-                {
-                    record.Id = table.Count == 0 ? 1 : table.Max(x => x.Id) + 1;
-                    table.Add(record);
-                }
+                record.Id = table.Count == 0 ? 1 : table.Max(x => x.Id) + 1;
+                table.Add(record);
             }
-            return Task.CompletedTask;
-        }
+        });
 
         private T Locked<T>(Func<T> read)
         {
@@ -233,6 +185,16 @@ namespace Torritix.SupportAssist.Client.AgentContracts
             {
                 return read();
             }
+        }
+
+        /// <summary>Writes under the lock; the write is done when the returned task is.</summary>
+        private Task Locked(Action write)
+        {
+            lock (sync)
+            {
+                write();
+            }
+            return Task.CompletedTask;
         }
 
         /// <summary>A copy of a record, as a database read would return it.</summary>

@@ -2,6 +2,7 @@
 // IPolicyManager, INotificationManager, IFileUpload, IAlertManagement). Each answers from state
 // the host seeds, and records what it is asked so the host can read it back.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -12,72 +13,29 @@ using Torritix.SupportAssist.Client.Utilities;
 namespace Torritix.SupportAssist.Client.AgentContracts
 {
     /// <summary>
-    /// Jobs by event name with their configuration and expiry hour. When a job comes due, the host
-    /// raises the event of the job's name on the agent.
+    /// Jobs by event name with their configuration. When a job comes due, the host raises the
+    /// event of the job's name on the agent.
     /// </summary>
     public class Scheduler : IScheduler
     {
-        private readonly object sync = new();
-        private readonly Dictionary<string, SchedulerConfiguration> jobs = new();
-        private readonly Dictionary<string, decimal> expiryHours = new();
+        private readonly ConcurrentDictionary<string, SchedulerConfiguration> jobs = new();
 
         /// <summary>Host side: a snapshot of the jobs by event name.</summary>
-        public IReadOnlyDictionary<string, SchedulerConfiguration> Jobs
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return new Dictionary<string, SchedulerConfiguration>(jobs);
-                }
-            }
-        }
-
-        /// <summary>Host side: a snapshot of the jobs' expiry hours by event name.</summary>
-        public IReadOnlyDictionary<string, decimal> ExpiryHours
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return new Dictionary<string, decimal>(expiryHours);
-                }
-            }
-        }
+        public IReadOnlyDictionary<string, SchedulerConfiguration> Jobs => new Dictionary<string, SchedulerConfiguration>(jobs);
 
         public Task RegisterOrUpdateAsync(SchedulerConfiguration schedulerConfiguration, string eventName, decimal expiryHour, bool isUpdate)
         {
-            lock (sync)
-            {
-                if (eventName != null)
-                {
-                    jobs[eventName] = schedulerConfiguration;
-                    expiryHours[eventName] = expiryHour;
-                }
-            }
+            jobs[eventName] = schedulerConfiguration;
             return Task.CompletedTask;
         }
 
         public Task UnRegisterAsync(string eventName)
         {
-            lock (sync)
-            {
-                if (eventName != null)
-                {
-                    jobs.Remove(eventName);
-                    expiryHours.Remove(eventName);
-                }
-            }
+            jobs.TryRemove(eventName, out _);
             return Task.CompletedTask;
         }
 
-        public Task<bool> IsScheduledCriteriaAvailableAsync(string eventName)
-        {
-            lock (sync)
-            {
-                return Task.FromResult(eventName != null && jobs.ContainsKey(eventName));
-            }
-        }
+        public Task<bool> IsScheduledCriteriaAvailableAsync(string eventName) => Task.FromResult(jobs.ContainsKey(eventName));
     }
 
     public class UIPlugin : IUIPlugin
@@ -91,63 +49,33 @@ namespace Torritix.SupportAssist.Client.AgentContracts
     /// <summary>Feature states (missing = off), feature settings and hardware scripts, as seeded.</summary>
     public class PolicyManager : IPolicyManager
     {
-        private readonly object sync = new();
-
         public Dictionary<EFeatureName, bool> FeatureStates { get; } = new();
         public Dictionary<EFeatureSettingKeys, object> FeatureSettings { get; } = new();
         public Dictionary<string, string> HwDiagnosticScripts { get; } = new();
 
-        public Task<bool> GetFeatureStateAsync(EFeatureName featureName, ELaunchContext launchContext, List<object> parameters = null)
-        {
-            lock (sync)
-            {
-                return Task.FromResult(FeatureStates.TryGetValue(featureName, out var enabled) && enabled);
-            }
-        }
+        public Task<bool> GetFeatureStateAsync(EFeatureName featureName, ELaunchContext launchContext, List<object> parameters = null) =>
+            Task.FromResult(FeatureStates.TryGetValue(featureName, out var enabled) && enabled);
 
-        public Task<dynamic> GetFeatureSettingsAsync(EFeatureSettingKeys featureSettingKey, ELaunchContext launchContext)
-        {
-            lock (sync)
-            {
-                return Task.FromResult<dynamic>(FeatureSettings.TryGetValue(featureSettingKey, out var value) ? value : null);
-            }
-        }
+        public Task<dynamic> GetFeatureSettingsAsync(EFeatureSettingKeys featureSettingKey, ELaunchContext launchContext) =>
+            Task.FromResult<dynamic>(FeatureSettings.TryGetValue(featureSettingKey, out var value) ? value : null);
 
-        public Task<string> GetHwDiagnosticScriptsAsync(string scriptType)
-        {
-            lock (sync)
-            {
-                return Task.FromResult(scriptType != null && HwDiagnosticScripts.TryGetValue(scriptType, out var script) ? script : null);
-            }
-        }
+        public Task<string> GetHwDiagnosticScriptsAsync(string scriptType) =>
+            Task.FromResult(HwDiagnosticScripts.TryGetValue(scriptType, out var script) ? script : null);
     }
 
     /// <summary>Records each notification pushed; the user's notification state is seeded.</summary>
     public class NotificationManager : INotificationManager
     {
-        private readonly object sync = new();
-        private readonly List<(ENotificationName Name, string Data)> pushed = new();
+        private readonly ConcurrentQueue<(ENotificationName Name, string Data)> pushed = new();
 
         public UserNotificationState State { get; set; }
 
         /// <summary>Host side: a snapshot of the notifications pushed, in order.</summary>
-        public List<(ENotificationName Name, string Data)> Pushed
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return pushed.ToList();
-                }
-            }
-        }
+        public List<(ENotificationName Name, string Data)> Pushed => pushed.ToList();
 
         public Task<NotificationBehavior> ProcessNotificationAsync(ENotificationName notificationName, string data = null)
         {
-            lock (sync)
-            {
-                pushed.Add((notificationName, data));
-            }
+            pushed.Enqueue((notificationName, data));
             return Task.FromResult(new NotificationBehavior { NotificationName = notificationName });
         }
 
@@ -166,65 +94,33 @@ namespace Torritix.SupportAssist.Client.AgentContracts
     /// <summary>The file-upload server: records each upload with the click-feed records it sends.</summary>
     public class FileUpload : IFileUpload
     {
-        private readonly object sync = new();
-        private readonly List<Upload> uploads = new();
+        private readonly ConcurrentQueue<Upload> uploads = new();
 
         /// <summary>Host side: a snapshot of the uploads, in order.</summary>
-        public List<Upload> Uploads
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return uploads.ToList();
-                }
-            }
-        }
+        public List<Upload> Uploads => uploads.ToList();
 
         public Task UploadCollectionsAsync(EUploadType uploadType)
         {
-            lock (sync)
-            {
-                uploads.Add(new Upload { Kind = "Collections", Type = uploadType, Records = new List<ClickFeedRecord>() });
-            }
+            uploads.Enqueue(new Upload { Kind = "Collections", Type = uploadType, Records = new List<ClickFeedRecord>() });
             return Task.CompletedTask;
         }
 
         /// <summary>Sends the click-feed records pending in the click feed utility.</summary>
         public Task UploadClickFeedAsync(EUploadType uploadType = EUploadType.SupportAssistClickFeed)
         {
-            lock (sync)
-            {
-                uploads.Add(new Upload { Kind = "ClickFeed", Type = uploadType, Records = ClickFeedUtility.TakePending() });
-            }
+            uploads.Enqueue(new Upload { Kind = "ClickFeed", Type = uploadType, Records = ClickFeedUtility.TakePending() });
             return Task.CompletedTask;
         }
     }
 
     public class AlertManagement : IAlertManagement
     {
-        private readonly object sync = new();
-        private readonly List<string> alerts = new();
+        private readonly ConcurrentQueue<string> alerts = new();
 
         /// <summary>Host side: a snapshot of the alerts raised, in order.</summary>
-        public List<string> Alerts
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return alerts.ToList();
-                }
-            }
-        }
+        public List<string> Alerts => alerts.ToList();
 
         /// <summary>Raises an alert (the diags helper stand-in calls it).</summary>
-        public void Raise(string alert)
-        {
-            lock (sync)
-            {
-                alerts.Add(alert);
-            }
-        }
+        public void Raise(string alert) => alerts.Enqueue(alert);
     }
 }

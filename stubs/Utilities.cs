@@ -140,15 +140,6 @@ namespace Torritix.SupportAssist.Client.Utilities
             }
         }
 
-        /// <summary>Whether a timer runs for the key.</summary>
-        public bool IsRegistered(EMessageTrackerkey key)
-        {
-            lock (trackers)
-            {
-                return trackers.ContainsKey(key);
-            }
-        }
-
         /// <summary>Ends the wait for the key now, as when its time runs out: the callback runs once.</summary>
         public void Expire(EMessageTrackerkey key)
         {
