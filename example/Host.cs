@@ -47,6 +47,7 @@ namespace ScheduleScanExample
             Store.Warranty = machine.Warranty;
             Store.Install = machine.Install;
             Store.HardwareStatus = machine.HardwareStatus;
+            Store.SaveCurrentAppStateAsync(machine.AppState);
             Copy(machine.FeatureStates, Policy.FeatureStates);
             Policy.FeatureSettings[EFeatureSettingKeys.DriverAutoInstallSetting] = machine.DriverAutoInstallSetting;
             Policy.FeatureSettings[EFeatureSettingKeys.ScheduleScanJobExecutionInterval] = machine.ScheduleScanJobExecutionInterval;
@@ -83,7 +84,8 @@ namespace ScheduleScanExample
 
         /// <summary>
         /// Runs one command: an agent event by name, "site-config", "ui-settings",
-        /// "trigger:NOTIFICATION", "run-later:NOTIFICATION", "reboot" or "stop".
+        /// "trigger:NOTIFICATION", "run-later:NOTIFICATION", "reboot", "stop" or "idle" (the host's
+        /// own operation, seeded as the machine's app state, ends).
         /// </summary>
         public void Run(string command)
         {
@@ -107,6 +109,10 @@ namespace ScheduleScanExample
                     break;
                 case "stop":
                     Plugin.OnStopPlugin();
+                    break;
+                case "idle":
+                    var state = Machine.AppState ?? new StateInfo();
+                    Store.RemoveCurrentAppStateAsync(state.OperationType, state.CurrentOwner);
                     break;
                 default:
                     Agent.RaiseEvent(command);
@@ -156,7 +162,10 @@ namespace ScheduleScanExample
             lines.AddRange(Store.TunePerformances.Select(x => $"tune performance #{x.Id} {x.Status}"));
             lines.AddRange(Store.OptimizeNetworks.Select(x => $"optimize network #{x.Id} {x.Status}"));
             lines.AddRange(Store.AntiViruses.Select(x => $"antivirus #{x.Id} {x.Status}"));
-            lines.AddRange(Store.AppStates.Select(x => $"app state {x.OperationType} held by {x.CurrentOwner}"));
+            if (Store.AppState is StateInfo appState)
+            {
+                lines.Add($"app state {appState.OperationType} held by {appState.CurrentOwner}, service busy {appState.IsServiceBusy}");
+            }
             lines.AddRange(Store.Preferences.OrderBy(x => x.Key).Select(x => $"preference {x.Key} = {x.Value}"));
             lines.AddRange(Store.AppSettings.OrderBy(x => x.Key).Select(x => $"app setting {x.Key} = {x.Value}"));
             return lines;

@@ -28,6 +28,8 @@ namespace ScheduleScanExample
         public WarrantyDetails Warranty { get; set; } = new();
         public InstallDetails Install { get; set; } = new();
         public EHardwareStatus HardwareStatus { get; set; }
+        /// <summary>An operation that another part of the host is running (the current app state).</summary>
+        public StateInfo AppState { get; set; }
         /// <summary>2 while the AC adapter is connected.</summary>
         public int BatteryStatus { get; set; } = 2;
         public List<DriverScanDetails> Drivers { get; set; } = new();

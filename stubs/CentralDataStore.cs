@@ -1,5 +1,7 @@
 // Stand-in for the host's central data store (ICentralDataStore): in-memory tables with the
-// semantics of the calls. The host seeds the public state and reads the tables back.
+// semantics of the calls. The host seeds the public state and reads the tables back. It holds one
+// current app state: saving replaces it, removing clears it whatever operation and source the
+// caller names, and the service is busy while the held state says so.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +16,7 @@ namespace Torritix.SupportAssist.Client.AgentContracts
     {
         private readonly object sync = new();
         private readonly List<DomainModel.ScheduleScan> scheduleScans = new();
-        private readonly List<StateInfo> appStates = new();
+        private StateInfo appState;
         private readonly List<HardwareDiagResults> hardwareResults = new();
         private readonly List<CleanFile> cleanFiles = new();
         private readonly List<TunePerformance> tunePerformances = new();
@@ -35,7 +37,7 @@ namespace Torritix.SupportAssist.Client.AgentContracts
 
         // Host side: snapshots of the tables.
         public List<DomainModel.ScheduleScan> ScheduleScans => Locked(() => scheduleScans.Select(Copy).ToList());
-        public List<StateInfo> AppStates => Locked(() => appStates.ToList());
+        public StateInfo AppState => Locked(() => appState);
         public List<HardwareDiagResults> HardwareResults => Locked(() => hardwareResults.ToList());
         public List<CleanFile> CleanFiles => Locked(() => cleanFiles.ToList());
         public List<TunePerformance> TunePerformances => Locked(() => tunePerformances.ToList());
@@ -65,17 +67,11 @@ namespace Torritix.SupportAssist.Client.AgentContracts
 
         public Task DeleteScheduleScanDetailsAsync() => Locked(() => { scheduleScans.Clear(); });
 
-        public Task<bool> IsServiceBusyAsync() => Task.FromResult(Locked(() => appStates.Any(x => x.IsServiceBusy)));
+        public Task<bool> IsServiceBusyAsync() => Task.FromResult(Locked(() => appState?.IsServiceBusy == true));
 
-        public Task SaveCurrentAppStateAsync(StateInfo stateInfo) => Locked(() =>
-        {
-            if (stateInfo != null)
-            {
-                appStates.Add(stateInfo);
-            }
-        });
+        public Task SaveCurrentAppStateAsync(StateInfo stateInfo) => Locked(() => { appState = stateInfo; });
 
-        public Task RemoveCurrentAppStateAsync(EOperationType operationType, EScanSource scanSource) => Locked(() => { appStates.RemoveAll(x => x.OperationType == operationType && x.CurrentOwner == scanSource); });
+        public Task RemoveCurrentAppStateAsync(EOperationType operationType, EScanSource scanSource) => Locked(() => { appState = null; });
 
         public Task<string> GetPreferenceValueAsync(EPreference preference) =>
             Task.FromResult(Locked(() => Preferences.TryGetValue(preference, out var value) ? value : null));

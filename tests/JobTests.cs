@@ -107,18 +107,30 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
         [Fact]
         public void BusySystemDefersTheScanToAOneTimeJob()
         {
-            var host = TestHost.Started();
-            host.Store.SaveCurrentAppStateAsync(new StateInfo { IsServiceBusy = true, OperationType = EOperationType.Scan, CurrentOwner = EScanSource.Scheduler });
+            var host = TestHost.Started(m => m.AppState = new StateInfo { IsServiceBusy = true, OperationType = EOperationType.Scan, CurrentOwner = EScanSource.Scheduler });
 
             host.Run("DriverSchedule");
 
             Assert.Empty(host.Store.DriverScans);
             Assert.Equal(30, host.Scheduler.Jobs["TempDriverScanEvent"].TimeIntervalInMinutes);
-            host.Store.RemoveCurrentAppStateAsync(EOperationType.Scan, EScanSource.Scheduler);
+            host.Run("idle");
             host.Run("TempDriverScanEvent");
             TestHost.WaitFor(() => host.Store.DriverScans.Count > 0);
             Assert.False(host.Scheduler.Jobs.ContainsKey("TempDriverScanEvent"));
             Assert.False(host.Agent.Subscriptions().ContainsKey("TempDriverScanEvent"));
+        }
+
+        [Fact]
+        public void ScansInTurnEachRunAndLeaveTheServiceFree()
+        {
+            var host = TestHost.Started();
+
+            host.Run("DriverSchedule");
+            TestHost.WaitFor(() => host.FileUpload.Uploads.Any(x => x.Type == EUploadType.ScheduleScan));
+            host.Run("HardwareSchedule");
+
+            TestHost.WaitFor(() => host.Store.HardwareResults.Count == 3 && !host.Store.IsServiceBusyAsync().Result);
+            Assert.DoesNotContain(host.Scheduler.Jobs.Keys, x => x.StartsWith("Temp"));
         }
 
         [Fact]
@@ -165,14 +177,13 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
         [Fact]
         public void RunLaterRegistersTheJobAgainInThirtyMinutes()
         {
-            var host = TestHost.Started();
-            host.Store.SaveCurrentAppStateAsync(new StateInfo { IsServiceBusy = true, OperationType = EOperationType.PerformMandatoryScan, CurrentOwner = EScanSource.ScheduleScan });
+            var host = TestHost.Started(m => m.AppState = new StateInfo { IsServiceBusy = true, OperationType = EOperationType.PerformMandatoryScan, CurrentOwner = EScanSource.ScheduleScan });
 
             host.Run("run-later:RunAllScheduleScanNotification");
 
             Assert.Equal(30, host.Scheduler.Jobs["RunAllRunLaterTimeEvent"].TimeIntervalInMinutes);
             Assert.Equal(1, TestHost.Get<IScheduleScanPluginHelper>().ScanDeferrals["RunAllSchedule"]);
-            Assert.Empty(host.Store.AppStates);
+            Assert.Null(host.Store.AppState);
         }
 
         [Fact]
