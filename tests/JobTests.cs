@@ -58,6 +58,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
             host.Run("DriverSchedule");
 
             TestHost.WaitFor(() => host.FileUpload.Uploads.Any(x => x.Type == EUploadType.ScheduleScan));
+            TestHost.Tracker.Expire(EMessageTrackerkey.DriverInstall);
             Assert.Equal(new[] { "NET-2201", "BIOS-1.9" }, host.Drivers.Installs.Single().Select(x => x.DriverId));
             Assert.Equal(new[] { EDriverScanStatus.Completed, EDriverScanStatus.NoUpdatesAvailable }, host.Store.DriverScans.Select(x => x.Status));
             Assert.Contains(host.Notifications.Pushed, x => x.Name == ENotificationName.DriverNotification);

@@ -169,6 +169,20 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
         }
 
         [Fact]
+        public void CommercialEditionRunsTheScheduledDriverScan()
+        {
+            var host = TestHost.Started(m =>
+            {
+                m.ProjectType = EProjectType.Commercial;
+                m.Preferences[EPreference.EnableSRuiScanScheduler] = m.Preferences[EPreference.EnableSRHDScanScheduler] = m.Preferences[EPreference.EnableOSScanScheduler] = "true";
+            });
+
+            host.Run("DriverSchedule");
+
+            TestHost.WaitFor(() => host.Store.DriverScans.Count > 0);
+        }
+
+        [Fact]
         public void ConsumerEditionFollowsTheAutoScanFlagAndUploadsOnlyAfterACompletedFix()
         {
             var host = TestHost.Started(m => m.ScheduleScans.Single(x => x.ScanName == "Driver").IsAutoScanEnabled = false);

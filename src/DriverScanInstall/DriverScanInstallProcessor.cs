@@ -12,7 +12,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.DriverScanInstall
 {
     /// <summary>
     /// Drives a background driver scan and cleans up after it. Every exit path past the enablement
-    /// check ends in ResetState, which unsubscribes from progress, unregisters the timeout and
+    /// check ends in ResetState, which unsubscribes from progress, unregisters the timeouts and
     /// raises ScanCompleteEvent.
     /// </summary>
     public class DriverScanInstallProcessor : IDriverScanInstallProcessor, IScheduleScanEvent
@@ -143,8 +143,9 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.DriverScanInstall
             logger.Info("Driver scan resetting the state");
             _scheduleScanPluginHelper.DriverManager.DriverProgressChangedEvent -= DriverManager_DriverProgressChangedEvent;
 
-            // Unregister to message tracker - Driver download timeout check
+            // Unregister to message tracker - Driver download and install timeout checks
             _messageTracker.UnRegister(EMessageTrackerkey.DriverDownloadAndInstallProgress);
+            _messageTracker.UnRegister(EMessageTrackerkey.DriverInstall);
             ScheduleScanHelper.GenerateScheduleScanClickFeedData(EUiTileName.DriverDownload, status, _scheduleScanPluginHelper.CentralDataStore);
 
             HandlerUtilities.RemoveJobDetailsOnCompletion(message, apiMessageId);

@@ -10,9 +10,9 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Processor
     {
         void UploadCollectionAfterSoftwareScheduleScan(List<EApiMessageId> messageIdList);
         /// <summary>
-        /// apiMessageId defaults to None when no specific message applies.
+        /// apiMessageId defaults to Undefined when no specific message applies.
         /// </summary>
-        bool IsScheduleScanEnabled(EScheduleScanName scheduleScanName, EApiMessageId apiMessageId = EApiMessageId.None);
+        bool IsScheduleScanEnabled(EScheduleScanName scheduleScanName, EApiMessageId apiMessageId = EApiMessageId.Undefined);
         /// <summary>
         /// Filters the given list down to the enabled scans.
         /// </summary>
