@@ -428,10 +428,8 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             ScheduleScanAgent.UnregisterForEvent(EScheduleEventName.ScheduleScanAfterHardwareInstall.ToString(), _triggerScheduleScanHelper.InitializeScanBasedOnTimeRange);
             ScheduleScanAgent.UnregisterForEvent(EScheduleEventName.ScheduleScanAfterSoftwareInstall.ToString(), _triggerScheduleScanHelper.InitializeScanBasedOnTimeRange);
             ScheduleScanAgent.UnregisterForEvent(EScheduleEventName.RunAllRunLaterTimeEvent.ToString(), TriggerScheduleScanRunAllJob);
-            // This detaches a handler for an event name different from the one
-            // RegisterForDriverScanOnCatalogChange attaches, so stopping the plugin leaves the
-            // catalog-change handler in place.
-            ScheduleScanAgent.UnregisterForEvent(EAgentEvents.ScanAfterInstall.ToString(), InitiateDriverScanOnCatalogChange);
+            // Detaches the catalog-change handler that RegisterForDriverScanOnCatalogChange attaches.
+            ScheduleScanAgent.UnregisterForEvent(EScheduleEventName.ScheduleScanAfterClientOrCatalogUpdated.ToString(), InitiateDriverScanOnCatalogChange);
         }
 
         private void RegisterScheduleScanJobs(IList<DomainModel.ScheduleScan> scheduleScans, SiteConfigurationChangedEventArgs? args = null)

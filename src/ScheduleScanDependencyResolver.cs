@@ -86,8 +86,8 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     {
                         return serviceProvider;
                     }
-                    // Registrations go into a static collection that is never cleared, so if a
-                    // call returns null below, the next call adds every service again.
+                    // Registrations go into a static collection; if a call returns null below, it
+                    // clears them first, so the next call adds every service once.
                     ServiceRegistryCollections.AddSingleton<IConfigurationRoot>(ApplicationConfiguration);
                     if (_pluginResolver == null)
                     {
@@ -124,6 +124,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                         // Returns null without caching, so callers that chain GetService on this
                         // property get a NullReferenceException, and the next call tries the whole
                         // setup again.
+                        ServiceRegistryCollections.Clear();
                         return null;
                     }
                     // Blocks on the async call; the processor type depends on it, so it must be

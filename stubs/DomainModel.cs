@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace Torritix.SupportAssist.Client.DomainModel
 {
-    public enum EAgentEvents { ScanAfterInstall }
-
     public enum EApiMessageId { None, Undefined, UNDEFINED, BoostPerformanceRequest, NetworkOptimizationRequest, SecurityScanRequest, HwRunTest, DriverScan, Driver_Scan_Request, DriverDownloadInstallScan, Driver_Install_Event }
 
     public enum EAppSetting { DiagnosticLanguage, DriverAutoInstallDefaultValueInKb, DriverNotificationEnabled, EnableBIOSNotifications, IsDeviceBKCCompliant }

@@ -65,15 +65,14 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
         }
 
         [Fact]
-        public void DriverNeedingARestartAsksForItAndSkipsTheRescan()
+        public void DriverNeedingARestartAsksForItNotifiesAndSkipsTheRescan()
         {
             var host = TestHost.Started(m => m.InstallResults["NET-2201"] = "RequiresReboot");
 
             host.Run("DriverSchedule");
 
             TestHost.WaitFor(() => host.FileUpload.Uploads.Any(x => x.Type == EUploadType.SupportAssistClickFeed));
-            Assert.Contains(host.Notifications.Pushed, x => x.Name == ENotificationName.DriverRestartRequired);
-            Assert.DoesNotContain(host.Notifications.Pushed, x => x.Name == ENotificationName.DriverNotification);
+            Assert.Equal(new[] { ENotificationName.DriverRestartRequired, ENotificationName.DriverNotification }, host.Notifications.Pushed.Select(x => x.Name));
             Assert.Single(host.Store.DriverScans);
         }
 

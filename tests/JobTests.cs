@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Torritix.Client.Framework.Common;
+using Torritix.SupportAssist.Client.AgentContracts;
 using Torritix.SupportAssist.Client.DomainModel;
 using Torritix.SupportAssist.Client.DomainModel.DriverUpdate;
+using Torritix.SupportAssist.Client.MessageRouter.Handler;
 using Xunit;
 
 namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
@@ -38,7 +41,20 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
         }
 
         [Fact]
-        public void StopDetachesTheScanHandlersAndKeepsTheCatalogChangeHandler()
+        public void StartWaitsForTheDataStoreAndRegistersEachHandlerOnce()
+        {
+            var host = TestHost.Create();
+            host.Agent.AddInternalPlugin(typeof(ICentralDataStore), null);
+            new ScheduleScan(host.Agent);
+            Assert.Null(ScheduleScanDependencyResolver.InitializeDependencies);
+
+            host.Agent.AddInternalPlugin(typeof(ICentralDataStore), host.Store);
+            Assert.True(host.Start());
+            Assert.Equal(3, TestHost.Get<IEnumerable<IBaseHandler>>().Count());
+        }
+
+        [Fact]
+        public void StopDetachesTheScanAndCatalogChangeHandlers()
         {
             var host = TestHost.Started();
 
@@ -46,8 +62,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.Tests
 
             Assert.Equal(EPluginExecutionState.UnInitialized, host.Plugin.PluginState);
             var subscriptions = host.Agent.Subscriptions();
-            Assert.DoesNotContain(subscriptions.Keys, x => x.EndsWith("Schedule"));
-            Assert.Equal(1, subscriptions["ScheduleScanAfterClientOrCatalogUpdated"]);
+            Assert.DoesNotContain(subscriptions.Keys, x => x.EndsWith("Schedule") || x == "ScheduleScanAfterClientOrCatalogUpdated");
         }
 
         [Fact]

@@ -82,14 +82,13 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.DriverScanInstall.Ap
         {
             // Raising restart required notification
             _scheduleScanPluginHelper.NotificationManager.ProcessNotificationAsync(ENotificationName.DriverRestartRequired);
-            // The flag is cleared before ProcessDriverNotification runs, so no driver notification
-            // is raised alongside the restart notification.
-            ScheduleScanConstants.IsDriverNotificationRequired = false;
 
             // Ideally we need to raise driver notification at end of all scans
             // but Restart required notification will come after all schedule scans
             // hence we are raising driver notification now
             _driverScanProcessor.ProcessDriverNotification();
+            // The flag is cleared once the driver notification has been raised, so it is not raised again.
+            ScheduleScanConstants.IsDriverNotificationRequired = false;
 
             // Upload Click feed
             _scheduleScanPluginHelper.FileUpload.UploadClickFeedAsync().ConfigureAwait(false).GetAwaiter().GetResult();
