@@ -344,7 +344,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                         IsServiceBusy = true,
                         IsUIBusy = false,
                         OperationType = eOperationType
-                    }).GetAwaiter();
+                    }).GetAsyncResult(false);
                 }
 
 

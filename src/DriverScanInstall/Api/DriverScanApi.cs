@@ -68,7 +68,6 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.DriverScanInstall.Ap
                         return;
                     }
                     // The drivers are read back from the central store instead of the response.
-                    // The notification flag, however, is computed from response.DriverDetails.
                     List<DriverScanDetails> driverScanDetails = _scheduleScanPluginHelper.CentralDataStore.GetLastScanDriverDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     if (driverScanDetails != null && driverScanDetails.Count > 0)
                     {
@@ -80,7 +79,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.DriverScanInstall.Ap
                             ScheduleScanConstants.IsDriverNotificationRequired = true;
                             // Any driver whose importance level is not the Optional name counts as
                             // non-optional. The string comparison is case-sensitive.
-                            ScheduleScanConstants.IsNonOptionalDriversAvailable = response.DriverDetails.Any(x => x.DriverImportanceLevel != EDriverImportanceLevel.Optional.ToString());
+                            ScheduleScanConstants.IsNonOptionalDriversAvailable = driverScanDetails.Any(x => x.DriverImportanceLevel != EDriverImportanceLevel.Optional.ToString());
                             ProcessScanResponse(driverScanDetails);
                             return;
                         }

@@ -168,7 +168,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.HardwareDiagnostics.
             {
                 scheduleScanModel.ModifiedTime = DateTime.Now.ToUnixTimeStamp();
             }
-            CentralDataStore.SaveScheduleScanDetailsAsync(new List<Client.DomainModel.ScheduleScan>() { scheduleScanModel });
+            CentralDataStore.SaveScheduleScanDetailsAsync(new List<Client.DomainModel.ScheduleScan>() { scheduleScanModel }).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -370,8 +370,9 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.SoftwareDiagnostics.
             }
             catch (System.Exception exception)
             {
-                // Errors here are only logged; state is not reset on this path.
+                // On an error the run is reset, as after the last item.
                 logger.Error("Error occurred while processing the schedule scan timeout flow: " + exception.Message);
+                ResetState();
             }
         }
 
