@@ -82,8 +82,8 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// <summary>
         /// Registers the driver scan with updates settings with scheduler based on enabled flag.
         /// </summary>
-        /// <param name="softwareScheduleScan">Instance of driver schedule scan.</param>
-        void RegisterDriverScanWithScheduler(Torritix.SupportAssist.Client.DomainModel.ScheduleScan softwareScheduleScan, bool isSettingsUpdated);
+        /// <param name="driverScheduleScan">Instance of driver schedule scan.</param>
+        void RegisterDriverScanWithScheduler(Torritix.SupportAssist.Client.DomainModel.ScheduleScan driverScheduleScan, bool isSettingsUpdated);
         /// <summary>
         /// To get the state of the scheduler operation
         /// </summary>

@@ -155,13 +155,13 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             // defaults at random keeps many machines from scanning at the same moment.
             int driversScanFrequency = random.Next(0, 6);
             int cycleForSoftwareScan = random.Next(1, 27);
-            int cycleForHardware = random.Next(6, 23);
+            int scanHour = random.Next(6, 23);
             DomainModel.ScheduleScan driversScanDetails = new DomainModel.ScheduleScan
             {
                 FrequencyType = EScanScheduled.WEEKLY.ToString(),
                 ScanName = EScheduleScanName.DriversScan.ToString(),
                 FrequencyPeriod = driversScanFrequency,
-                FrequencyTime = cycleForHardware,
+                FrequencyTime = scanHour,
                 IsAutoScanEnabled = true
             };
             DomainModel.ScheduleScan softwareScanDetails = new DomainModel.ScheduleScan
@@ -169,7 +169,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 FrequencyType = EScanScheduled.MONTHLY.ToString(),
                 ScanName = EScheduleScanName.SoftwareScan.ToString(),
                 FrequencyPeriod = cycleForSoftwareScan,
-                FrequencyTime = cycleForHardware,
+                FrequencyTime = scanHour,
                 IsAutoScanEnabled = true
             };
             DomainModel.ScheduleScan hardwareScanDetails;
@@ -178,13 +178,13 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 // Puts the weekly hardware scan on the day after the drivers scan, so two scans do
                 // not share a day. For example, a drivers scan on day 3 gives a hardware scan on
                 // day 4. Day 6 wraps to 1.
-                int weeklySoftwareScanfrequency = (driversScanFrequency == 6) ? 1 : driversScanFrequency + 1;
+                int weeklyHardwareScanFrequency = (driversScanFrequency == 6) ? 1 : driversScanFrequency + 1;
                 hardwareScanDetails = new DomainModel.ScheduleScan
                 {
                     FrequencyType = EScanScheduled.WEEKLY.ToString(),
                     ScanName = EScheduleScanName.HardwareShopping.ToString(),
-                    FrequencyPeriod = weeklySoftwareScanfrequency,
-                    FrequencyTime = cycleForHardware,
+                    FrequencyPeriod = weeklyHardwareScanFrequency,
+                    FrequencyTime = scanHour,
                     IsAutoScanEnabled = true
                 };
 
@@ -196,7 +196,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     FrequencyType = EScanScheduled.MONTHLY.ToString(),
                     ScanName = EScheduleScanName.HardwareShopping.ToString(),
                     FrequencyPeriod = cycleForSoftwareScan + 1,
-                    FrequencyTime = cycleForHardware,
+                    FrequencyTime = scanHour,
                     IsAutoScanEnabled = true
                 };
             }
@@ -292,14 +292,14 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// <summary>
         /// Register drivers scan with the scheduler
         /// </summary>
-        /// <param name="softwareScheduleScan">Drivers schedule scan details</param>
+        /// <param name="driverScheduleScan">Drivers schedule scan details</param>
         /// <param name="isSettingsUpdated">True / False whether schedule scan settings updation</param>
-        public void RegisterDriverScanWithScheduler(DomainModel.ScheduleScan softwareScheduleScan, bool isSettingsUpdated)
+        public void RegisterDriverScanWithScheduler(DomainModel.ScheduleScan driverScheduleScan, bool isSettingsUpdated)
         {
             logger.Debug("Trying to register Drivers scan with scheduler");
-            if (softwareScheduleScan.IsAutoScanEnabled || this.CanPerformScheduleScan)
+            if (driverScheduleScan.IsAutoScanEnabled || this.CanPerformScheduleScan)
             {
-                GetScheduleScanSettings(softwareScheduleScan, out int expiryHour, out SchedulerConfiguration schedulerConfiguration);
+                GetScheduleScanSettings(driverScheduleScan, out int expiryHour, out SchedulerConfiguration schedulerConfiguration);
                 schedulerConfiguration.SecondaryTriggerConditions = new List<SecondaryTriggerCondition>
                 {
                     SecondaryTriggerCondition.METERED_CONNECTION,
@@ -484,7 +484,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         {
             // A ScanName that does not parse to a known scan name registers nothing and logs
             // nothing.
-            if (Enum.TryParse(scheduleScanInfo.ScanName, out EScheduleScanName eScheduleEventName))
+            if (Enum.TryParse(scheduleScanInfo.ScanName, out EScheduleScanName eScheduleScanName))
             {
                 logger.Info($"Registering temporary {scheduleScanInfo.ScanName} schedule scan job in the scheduler...");
                 // The one-time job fires at tomorrow's StartTime. For example, at 14:00 today with
@@ -493,9 +493,9 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 DateTime dateTime = DateTime.Now.AddDays(1);
                 TimeSpan startTime = ExtensionUtility.GetTimeStampFromString(scheduleScanInfo.StartTime);
                 DateTime nextDayStart = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, startTime.Hours, startTime.Minutes, startTime.Seconds);
-                TimeSpan elapsed = nextDayStart - DateTime.Now;
-                SchedulerConfiguration schedulerConfiguration = new SchedulerConfiguration { PrimaryTriggerCondition = PrimaryTriggerCondition.ONE_TIME_TRIGGER, TimeIntervalInMinutes = Convert.ToInt32(elapsed.TotalMinutes) };
-                switch (eScheduleEventName)
+                TimeSpan timeUntilNextDayStart = nextDayStart - DateTime.Now;
+                SchedulerConfiguration schedulerConfiguration = new SchedulerConfiguration { PrimaryTriggerCondition = PrimaryTriggerCondition.ONE_TIME_TRIGGER, TimeIntervalInMinutes = Convert.ToInt32(timeUntilNextDayStart.TotalMinutes) };
+                switch (eScheduleScanName)
                 {
                     case EScheduleScanName.DriverScan:
                         schedulerConfiguration.SecondaryTriggerConditions = new List<SecondaryTriggerCondition>
@@ -639,7 +639,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             if (scheduleScan != null)
             {
                 DateTime lastScanRunOnSystemTime = scheduleScan.LastScanRunTimeUnixFormat.ConvertToSystemDateTimeFromUnixTimeStamp();
-                DateTime weekFirstDay, weekLastDay;
+                DateTime cycleFirstDay, cycleLastDay;
 
                 if (scheduleScan.FrequencyType == EScanScheduled.WEEKLY.ToString())
                 {
@@ -647,22 +647,22 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     // modulo 7 gives the days back to Monday. Wednesday (3) gives 2, and Sunday
                     // (0) gives 6, which is the previous Monday.
                     int differenceToMonday = ((int)DateTime.Now.Date.DayOfWeek + 6) % 7;
-                    weekFirstDay = DateTime.Now.Date.AddDays(-differenceToMonday);
+                    cycleFirstDay = DateTime.Now.Date.AddDays(-differenceToMonday);
                     // Gives the days forward to Sunday. Wednesday (3) gives 4, and Sunday (0)
                     // gives 0, so a Sunday is its own week end.
                     int differenceToSunday = (7 - (int)DateTime.Now.Date.DayOfWeek) % 7;
-                    weekLastDay = DateTime.Now.Date.AddDays(differenceToSunday);
+                    cycleLastDay = DateTime.Now.Date.AddDays(differenceToSunday);
                 }
                 else
                 {
                     // Every frequency type other than WEEKLY is treated as a calendar-month cycle,
                     // from day 1 to the last day of the current month.
-                    weekFirstDay = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-                    weekLastDay = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month));
+                    cycleFirstDay = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+                    cycleLastDay = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month));
                 }
                 // Only dates are compared, and both bounds are inclusive, so a run at any time on
                 // the first or last day counts for the current cycle.
-                if (lastScanRunOnSystemTime.Date >= weekFirstDay && lastScanRunOnSystemTime.Date <= weekLastDay)
+                if (lastScanRunOnSystemTime.Date >= cycleFirstDay && lastScanRunOnSystemTime.Date <= cycleLastDay)
                 {
                     isScheduleScanExecuted = true;
                 }
@@ -706,24 +706,24 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// <summary>
         /// Get schedule scan information such as expiry hour, start time, end time, etc.
         /// </summary>
-        /// <param name="softwareScheduleScan">Details of schedule scan</param>
+        /// <param name="scheduleScan">Details of schedule scan</param>
         /// <param name="expiryHour">Output param to hold the expiry hour out of start time and end time</param>
         /// <param name="schedulerConfiguration">Output param to hold the scheduler configuration</param>
-        private void GetScheduleScanSettings(DomainModel.ScheduleScan softwareScheduleScan, out int expiryHour, out SchedulerConfiguration schedulerConfiguration)
+        private void GetScheduleScanSettings(DomainModel.ScheduleScan scheduleScan, out int expiryHour, out SchedulerConfiguration schedulerConfiguration)
         {
             logger.Info("Getting the info for the scheduler");
-            TimeSpan timeSpan = ScheduleScanHelper.GetTimeOfTheDayValue(softwareScheduleScan);
+            TimeSpan timeSpan = ScheduleScanHelper.GetTimeOfTheDayValue(scheduleScan);
             schedulerConfiguration = new SchedulerConfiguration
             {
                 TimeOfTheDay = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, timeSpan.Hours, timeSpan.Minutes, 0),
             };
-            if (softwareScheduleScan.FrequencyType.Equals(EScanScheduled.MONTHLY.ToString()))
+            if (scheduleScan.FrequencyType.Equals(EScanScheduled.MONTHLY.ToString()))
             {
                 schedulerConfiguration.PrimaryTriggerCondition = PrimaryTriggerCondition.MONTHLY_TRIGGER;
                 // The expiry matches the hardware scan registration: 360 hours for monthly and 72
                 // hours for weekly.
                 expiryHour = 360;
-                schedulerConfiguration.DayOfMonth = softwareScheduleScan.FrequencyPeriod;
+                schedulerConfiguration.DayOfMonth = scheduleScan.FrequencyPeriod;
             }
             else
             {
@@ -731,7 +731,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 expiryHour = 72;
                 // Same mapping as for the hardware scan: the integer FrequencyPeriod becomes a
                 // DayOfWeek, where 0 is Sunday.
-                schedulerConfiguration.DayOfWeek = Enum.TryParse(softwareScheduleScan.FrequencyPeriod.ToString(), out DayOfWeek dayofWeek) ? dayofWeek : DayOfWeek.Monday;
+                schedulerConfiguration.DayOfWeek = Enum.TryParse(scheduleScan.FrequencyPeriod.ToString(), out DayOfWeek dayofWeek) ? dayofWeek : DayOfWeek.Monday;
             }
         }
 
@@ -809,7 +809,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// To check whether the schedule notification pushed count reached to the maximum allowed capacity
         /// </summary>
         /// <param name="notificationName">Notification name</param>
-        /// <param name="isRetryNextDay">Po/Po to determine whether the pushed count reached 2 times so, next day retry will be done</param>
+        /// <param name="isRetryNextDay">Output param to determine whether the pushed count reached 2 times so, next day retry will be done</param>
         /// <returns>True / False</returns>
         private bool IsNotficationSkipCountExceeded(ENotificationName notificationName, out bool isRetryNextDay)
         {
