@@ -282,11 +282,11 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         {
             try
             {
-                bool IsScheduleScanEnabled = _scheduleScanPluginHelper.PolicyManager.GetFeatureStateAsync(EFeatureName.ScheduleScan, ELaunchContext.Extended).ConfigureAwait(false).GetAwaiter().GetResult();
-                List<DomainModel.ScheduleScan> scheduleScanDevices = _scheduleScanPluginHelper.CentralDataStore.GetScheduleScanDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                bool isScheduleScanEnabled = _scheduleScanPluginHelper.PolicyManager.GetFeatureStateAsync(EFeatureName.ScheduleScan, ELaunchContext.Extended).ConfigureAwait(false).GetAwaiter().GetResult();
+                List<DomainModel.ScheduleScan> scheduleScanDetails = _scheduleScanPluginHelper.CentralDataStore.GetScheduleScanDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
                 // Save the default values to the central data store if schedule scan if enabled for first time
-                if (IsScheduleScanEnabled && scheduleScanDevices.Count == 0)
+                if (isScheduleScanEnabled && scheduleScanDetails.Count == 0)
                 {
                     _scheduleScanPluginHelper.SaveScheduleScanDefaultSettings();
                 }
@@ -294,13 +294,13 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 // The enabled feature uses the direct per-scan handlers. The else path uses
                 // time-range handlers built from stored consent preferences. The two handler sets
                 // differ, which is why UnSubscribeForEvents detaches both.
-                if (IsScheduleScanEnabled)
+                if (isScheduleScanEnabled)
                 {
                     // Register the mandatory scan job
                     CheckAndRegisterMandatoryScanJob();
                     SubscribeScheduleScanEvents();
                 }
-                else if (scheduleScanDevices.Count > 0)
+                else if (scheduleScanDetails.Count > 0)
                 {
                     this.logger.Info("Fetching schedule scan preferences.");
                     // CanExecuteScanSilently is the inverse of the notification preference:

@@ -117,8 +117,8 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     ServiceRegistryCollections.AddSingleton<IBaseHandler, DriverInstallApi>();
                     ServiceRegistryCollections.AddSingleton<IMandatoryScheduleScan, MandatoryScheduleScan>();
                     ServiceRegistryCollections.AddSingleton<IRunAllScheduleScan, RunAllScheduleScan>();
-                    ICentralDataStore _ICentralDataStore = _pluginResolver.GetInternalPlugin(ScheduleScan.ScheduleScanAgent, typeof(ICentralDataStore)) as ICentralDataStore;
-                    if (_ICentralDataStore == null)
+                    ICentralDataStore centralDataStore = _pluginResolver.GetInternalPlugin(ScheduleScan.ScheduleScanAgent, typeof(ICentralDataStore)) as ICentralDataStore;
+                    if (centralDataStore == null)
                     {
                         logger.Error("Central Data Store plugin could not be loaded.");
                         // Returns null without caching, so callers that chain GetService on this
@@ -129,7 +129,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     }
                     // Blocks on the async call; the processor type depends on it, so it must be
                     // known before the provider is built.
-                    EProjectType projectType = _ICentralDataStore.GetSubClientTypeAsync().GetAsyncResult(false);
+                    EProjectType projectType = centralDataStore.GetSubClientTypeAsync().GetAsyncResult(false);
                     // Consumer gets the consumer processor; every other project type, including
                     // unknown ones, gets the commercial processor.
                     if (projectType == EProjectType.Consumer)
@@ -144,7 +144,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     }
 
                     // The router adds its registrations before the provider is built; anything
-                    // added after line 149 would not be resolvable.
+                    // added after the build would not be resolvable.
                     MessageRouterContainer.InitializeMessageRouter(ServiceRegistryCollections, new List<EClientSource>() { EClientSource.SCHEDULE_SCAN });
                     serviceProvider = ServiceRegistryCollections.BuildServiceProvider();
                     return serviceProvider;

@@ -1,6 +1,7 @@
 using Torritix.SupportAssist.Client.AgentContracts;
 using Torritix.SupportAssist.Client.DiagsHelper;
 using Torritix.SupportAssist.Client.DomainModel;
+using Torritix.SupportAssist.Client.DomainModel.DriverUpdate;
 using Torritix.SupportAssist.Client.Logger;
 using Torritix.SupportAssist.Client.ServiceRegistry;
 using Torritix.SupportAssist.Client.Utilities;
@@ -58,12 +59,12 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
             hardwareDiagResults.ScriptResult = "Error";
             hardwareDiagResults.ScanSource = EScanSource.SCHEDULE_SCAN;
             hardwareDiagResults.LaunchContext = ELaunchContext.SCHEDULED_LAUNCH;
-            hardwareDiagResults.ModifiedTime = System.DateTime.Now.ToUnixTimeStamp();
+            hardwareDiagResults.ModifiedTime = DateTime.Now.ToUnixTimeStamp();
             ICentralDataStore centralDataStore = pluginResolver.GetInternalPlugin(scheduleScanPluginHelper.PluginAgent, typeof(ICentralDataStore)) as ICentralDataStore;
             if (centralDataStore != null)
             {
                 // The returned task is not awaited, so a failed save is not seen here.
-                var result = centralDataStore.SaveHwDiagResultAsync(hardwareDiagResults);
+                centralDataStore.SaveHwDiagResultAsync(hardwareDiagResults);
             }
         }
 
@@ -83,7 +84,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     {
                         LaunchContext = ELaunchContext.SCHEDULED_LAUNCH.ToString(),
                         Status = "Error",
-                        ModifiedTime = System.DateTime.Now.ToUnixTimeStamp(),
+                        ModifiedTime = DateTime.Now.ToUnixTimeStamp(),
                         ScanSource = EScanSource.SCHEDULE_SCAN.ToString()
                     };
                     centralDataStore.SaveCleanFilesScanResultAsync(cleanFile, null);
@@ -91,7 +92,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     {
                         LaunchContext = ELaunchContext.SCHEDULED_LAUNCH.ToString(),
                         Status = "Error",
-                        ModifiedTime = System.DateTime.Now.ToUnixTimeStamp(),
+                        ModifiedTime = DateTime.Now.ToUnixTimeStamp(),
                         ScanSource = EScanSource.SCHEDULE_SCAN.ToString()
                     };
                     centralDataStore.SaveTunePerformanceScanResultAsync(tunePerformance, null);
@@ -101,7 +102,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     {
                         LaunchContext = ELaunchContext.SCHEDULED_LAUNCH.ToString(),
                         Status = "Error",
-                        ModifiedTime = System.DateTime.Now.ToUnixTimeStamp(),
+                        ModifiedTime = DateTime.Now.ToUnixTimeStamp(),
                         ScanSource = EScanSource.SCHEDULE_SCAN.ToString()
                     };
                     centralDataStore.SaveOptimizeNetworkScanResultAsync(optimizeNetwork, null);
@@ -111,7 +112,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                     {
                         LaunchContext = ELaunchContext.SCHEDULED_LAUNCH.ToString(),
                         Status = "Error",
-                        ModifiedTime = System.DateTime.Now.ToUnixTimeStamp(),
+                        ModifiedTime = DateTime.Now.ToUnixTimeStamp(),
                         ScanSource = EScanSource.SCHEDULE_SCAN.ToString()
                     };
                     centralDataStore.SaveAntiVirusScanResultAsync(antiVirus, null);
@@ -128,11 +129,11 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         public static void HandleErrorForDNDScan(IPluginResolver pluginResolver, IScheduleScanPluginHelper scheduleScanPluginHelper)
         {
             ICentralDataStore centralDataStore = pluginResolver.GetInternalPlugin(scheduleScanPluginHelper.PluginAgent, typeof(ICentralDataStore)) as ICentralDataStore;
-            Torritix.SupportAssist.Client.DomainModel.DriverUpdate.DriverScan driverScan = new Torritix.SupportAssist.Client.DomainModel.DriverUpdate.DriverScan()
+            DriverScan driverScan = new DriverScan()
             {
                 LaunchContext = ELaunchContext.SCHEDULED_LAUNCH,
-                Status = Torritix.SupportAssist.Client.DomainModel.EDriverScanStatus.FAILED,
-                ModifiedTime = System.DateTime.Now.ToUnixTimeStamp(),
+                Status = EDriverScanStatus.FAILED,
+                ModifiedTime = DateTime.Now.ToUnixTimeStamp(),
                 ScanType = EScanSource.SCHEDULE_SCAN
             };
             centralDataStore.SaveDriverScanAsync(driverScan);
@@ -162,31 +163,31 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
         /// </summary>
         public static bool IsScheduleScanTimeRangeMatched(Torritix.SupportAssist.Client.DomainModel.ScheduleScan scheduleScan)
         {
-            bool _isTimeRangeMatched;
+            bool isTimeRangeMatched;
             if (!string.IsNullOrEmpty(scheduleScan.StartTime) && !string.IsNullOrEmpty(scheduleScan.EndTime))
             {
-                TimeSpan _startTime = scheduleScan.StartTime.GetTimeStampFromString();
-                TimeSpan _endTime = scheduleScan.EndTime.GetTimeStampFromString();
+                TimeSpan startTime = scheduleScan.StartTime.GetTimeStampFromString();
+                TimeSpan endTime = scheduleScan.EndTime.GetTimeStampFromString();
                 TimeSpan currentTime = DateTime.Now.TimeOfDay;
 
                 // A start later than the end means the window spans midnight, e.g. 22:00 to 02:00
                 // matches 23:30 and 01:00. Both bounds are exclusive here but inclusive in the
                 // same-day branch, and equal bounds match only that exact instant.
-                if (_startTime > _endTime)
+                if (startTime > endTime)
                 {
-                    _isTimeRangeMatched = _startTime < currentTime || currentTime < _endTime;
+                    isTimeRangeMatched = startTime < currentTime || currentTime < endTime;
                 }
                 else
                 {
-                    _isTimeRangeMatched = _startTime <= currentTime && currentTime <= _endTime;
+                    isTimeRangeMatched = startTime <= currentTime && currentTime <= endTime;
                 }
             }
             else
             {
-                _isTimeRangeMatched = true;
+                isTimeRangeMatched = true;
             }
 
-            return _isTimeRangeMatched;
+            return isTimeRangeMatched;
         }
     }
 }
