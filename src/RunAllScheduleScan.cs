@@ -48,7 +48,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan
                 EScheduleScanName.SoftwareScan
             };
             var scanStatus = new List<bool>();
-            schedulerScanFeaturesList.ToList().ForEach(scanItem => scanStatus.Add(_scheduleScanPluginHelper.IsScheduleScanExecutedInCurrentCycle(scanItem)));
+            schedulerScanFeaturesList.ForEach(scanItem => scanStatus.Add(_scheduleScanPluginHelper.IsScheduleScanExecutedInCurrentCycle(scanItem)));
             bool status = scanStatus.All(status => status);
             logger.Info($"Is the {EScheduleEventName.RunAllScheduleScanJob} been executed in the current cycle: {status}");
             return status;

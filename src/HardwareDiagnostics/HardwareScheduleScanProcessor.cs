@@ -245,7 +245,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.HardwareDiagnostics
 
             var runTestRequest = new RunTestRequest()
             {
-                RequestDetails = new RequestDetails() { RequestId = requestId.ToString(), ScanSource = ScheduleScanConstants.ScanSource, LaunchContext = ELaunchContext.HomeScreen },
+                RequestDetails = new RequestDetails() { RequestId = requestId, ScanSource = ScheduleScanConstants.ScanSource, LaunchContext = ELaunchContext.HomeScreen },
                 Language = language,
                 SelectedDevices = new List<SelectedDeviceInfo>()
             };

@@ -172,7 +172,7 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.DriverScanInstall.Ap
                 // DriverInstallTimeoutResponse resets the state to error.
                 _messageTracker.Register(
                 EMessageTrackerkey.DriverInstall,
-                () => { DriverInstallTimeoutResponse(); },
+                DriverInstallTimeoutResponse,
                 600);
 
                 // Subscribing happens before DownloadInstallAsync, so the first progress events
@@ -211,31 +211,31 @@ namespace Torritix.SupportAssist.Client.Plugin.ScheduleScan.DriverScanInstall.Ap
         {
             // The feature settings must contain the "UpdatesType" and "DriverIDs" keys. A missing
             // key throws KeyNotFoundException.
-            Dictionary<string, string[]> FeatureStateList = _scheduleScanPluginHelper.PolicyManager.GetFeatureSettingsAsync(EFeatureSettingKeys.DriverAutoInstallSetting, ELaunchContext.Agent).ConfigureAwait(false).GetAwaiter().GetResult();
+            Dictionary<string, string[]> autoInstallSettings = _scheduleScanPluginHelper.PolicyManager.GetFeatureSettingsAsync(EFeatureSettingKeys.DriverAutoInstallSetting, ELaunchContext.Agent).ConfigureAwait(false).GetAwaiter().GetResult();
             // A driver is kept if its type is in UpdatesType, its BIOS code is not a version
             // mismatch, and its id is not in the DriverIDs exclusions. Both lookups ignore case.
-            List<DriverScanDetails> SelectedDeviceDrivers = driverScanDetails.Where(x => FeatureStateList["UpdatesType"].Contains(x.DriverTypeName, StringComparer.InvariantCultureIgnoreCase) && !x.BiosCodeStatus.Equals(EBiosCodeStatus.VersionMismatch)
-            && !FeatureStateList["DriverIDs"].Contains(x.DriverId, StringComparer.InvariantCultureIgnoreCase)).ToList();
-            if (SelectedDeviceDrivers.Count > 0)
+            List<DriverScanDetails> selectedDeviceDrivers = driverScanDetails.Where(x => autoInstallSettings["UpdatesType"].Contains(x.DriverTypeName, StringComparer.InvariantCultureIgnoreCase) && !x.BiosCodeStatus.Equals(EBiosCodeStatus.VersionMismatch)
+            && !autoInstallSettings["DriverIDs"].Contains(x.DriverId, StringComparer.InvariantCultureIgnoreCase)).ToList();
+            if (selectedDeviceDrivers.Count > 0)
             {
-                if (SelectedDeviceDrivers.Any(x => x.IsPowerAdapterRequired))
+                if (selectedDeviceDrivers.Any(x => x.IsPowerAdapterRequired))
                 {
                     // Only laptops not on AC drop the drivers that need the adapter. Desktops keep
                     // them.
                     if (CommonUtility.CheckIsDeviceIsLaptop(_scheduleScanPluginHelper.CentralDataStore.GetDeviceDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult())
                         && CommonUtility.getBatteryStatus().Item1 != 2) //2 signifies AC adapter is connected
                     {
-                        SelectedDeviceDrivers.RemoveAll(x => x.IsPowerAdapterRequired);
+                        selectedDeviceDrivers.RemoveAll(x => x.IsPowerAdapterRequired);
                     }
                 }
             }
             // If any driver was filtered out, the user is notified about the rest. For example, if
             // 5 were scanned and 3 selected, the 2 left over trigger the notification flag.
-            if (SelectedDeviceDrivers.Count == 0 || SelectedDeviceDrivers.Count != driverScanDetails.Count)
+            if (selectedDeviceDrivers.Count == 0 || selectedDeviceDrivers.Count != driverScanDetails.Count)
             {
                 ScheduleScanConstants.IsDriverNotificationRequired = true;
             }
-            return SelectedDeviceDrivers;
+            return selectedDeviceDrivers;
         }
 
         /// <summary>
